@@ -16,8 +16,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
 internal static partial class ProductInstaller {
-  private static bool DesktopShortcut, StartMenuShortcut, UpdateMode;
-  private static string Root;
   private static void RemovePackageFiles(string root) {
     var manifest=RemovalManifest(root); var files=new List<string>(); var dirs=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     foreach(var f in (System.Collections.IEnumerable)manifest["files"]) files.Add(SafePath(root,Convert.ToString(((Dictionary<string,object>)f)["path"])));

@@ -90,7 +90,6 @@ internal static partial class ProductInstaller
     private static readonly Dictionary<string,Dictionary<string,string>> InstallerMessages = new Dictionary<string,Dictionary<string,string>>();
     private static readonly string[] InstallerRtlTags = {
     "ar","arc","ckb","dv","fa","ha","he","khw","ks","mzn","nqo","pa-arab","ps","sd","ug","ur","yi"};
-    private static string Root;
     internal static string ResolveInstallerLanguage(string language) {
         string tag=(language??"").Replace('_','-').ToLowerInvariant();
         // Unknown tags fall back to their primary subtag, then to "en"; null or empty gives "en".

@@ -17,11 +17,7 @@ using Microsoft.Win32;
 
 internal static partial class ProductInstaller
 {
-    private static string Root;
-    private static readonly Color InstallerBackground;
-    private static readonly Color InstallerCard;
-    private static readonly Color InstallerText;
-    private static readonly Color InstallerBlue;
+    private static readonly Color InstallerBlue = Color.FromArgb(0, 95, 184);
 
     private static void RemoveInstalledContents()
     {

@@ -49,7 +49,7 @@ internal class CoolerControl : IDisposable {
         this.state=state;
         this.atomic=atomic;
         if(deferred)return;
-        if(firmware){ discovery.Stop(); systemFans=new SystemFanControl(state,atomic,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0-clock()); }
+        if(firmware){ discovery.Stop(); systemFans=new SystemFanControl(state,atomic,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0-clock(),()=>SystemFanControl.OpenLocal(state)); }
         else discovery.Probe(clock(),TryInitialize);
     }
     private static void DisposeChannel(ICpuFanChannel channel){ IDisposable d=channel as IDisposable; if(d!=null)d.Dispose(); }

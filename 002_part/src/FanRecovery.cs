@@ -232,7 +232,7 @@ internal static class FanRecoveryInventory {
     }
     public static string SystemProtocol(string root, string host) {
         FanBackendScope? pending = Pending(root, host);
-        if (!pending.HasValue || pending.Value == FanBackendScope.None ||
+        if (!pending.HasValue || pending.Value == FanBackendScope.Cpu ||
             pending.Value == FanBackendScope.Acer ||
             pending.Value == FanBackendScope.Desktop) return null;
         var d = Read(root, Names[1]);

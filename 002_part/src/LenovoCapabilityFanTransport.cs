@@ -4,7 +4,6 @@ using System.Linq;
 using System.Management;
 using System.Security.Cryptography;
 using System.Text;
-using RemoteMancontrol;
 
 /// <summary>The minimal permanently named Lenovo feature-capability fan fullspeed transport.</summary>
 internal sealed class LenovoCapabilityFanTransport : IFirmwareFanSwitch

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Management;
 using System.Security.Cryptography;
 using System.Text;
-using RemoteMancontrol;
 
 internal class FanWmiMetadata
 {

@@ -250,7 +250,7 @@ public SystemFanControl(string state,Action<string,object> atomic,double boot,Fu
   if(!CpuJournalInactive(state))throw new InvalidOperationException("Restauração do CPU_FAN pendente; controle do sistema não iniciado.");
   return factory();},o=>atomic(journal,o),()=>ReadJson(journal),boot,true);
 }
-static IFirmwareFanSwitch OpenLocal(string state){
+internal static IFirmwareFanSwitch OpenLocal(string state){
 return FanProviderReadiness.Discover(()=>OpenLocalCore(state));
 }
 static IFirmwareFanSwitch OpenLocalCore(string state){
@@ -287,7 +287,7 @@ string kind=isLenovo?"LENOVO_NAMED_FAN_FULLSPEED_V1":"HP_BIOS_NAMED_MAX_FAN_V1";
 string prefix=isLenovo?"lenovo-named-fan-v1:":"hp-bios-max-fan-v1:";
 return ExclusiveFirmwareSwitch.Acquire(host,()=>{
  // The recovery inventory is checked after the mutex is taken and before firmware opens.
- if(state!=null)FanRecoveryInventory.Check(state,host,isLenovo?FanBackendScope.LenovoNamed:FanBackendScope.HpBios);
+ if(state!=null)FanRecoveryInventory.Check(state,host,isLenovo?FanBackendScope.Lenovo:FanBackendScope.Hp);
  var target=(isLenovo?lenovo:hp)();
  if(target==null)throw new InvalidOperationException("OEM fan endpoint missing.");
  try{

@@ -1,0 +1,2 @@
+// Placeholder start, replaced by the real Main.
+static class SensorHost { static int Main(string[] args) { return 2; } }
