@@ -11,7 +11,7 @@ using System.Threading;
 internal sealed class AcerFanControl : IDisposable {
     readonly AcerFanSession session; readonly Func<string, Dictionary<string,object>> configLoader;
     bool disposed;
-    static string VerifiedHost(string state, string host){
+    internal static string VerifiedHost(string state, string host){
         FanBackendSelector.ValidateStateRoot(state); ExclusiveAcerFanChannel.MutexName(host);
         return host;
     }
@@ -32,7 +32,7 @@ internal sealed class AcerFanControl : IDisposable {
             });
         });
     }
-    static Dictionary<string,object> ReadConfig(string app){
+    internal static Dictionary<string,object> ReadConfig(string app){
         string file=Path.Combine(app,"config.json");
         using(FileStream s=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read)){
             // The configuration must be 1 to 16384 bytes.

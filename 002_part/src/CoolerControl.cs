@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 /// fan.
 /// </summary>
 internal class CoolerControl : IDisposable {
-    [DllImport("kernel32.dll")] private static extern ulong GetTickCount64();
+    [DllImport("kernel32.dll")] internal static extern ulong GetTickCount64();
     private static double Number(Dictionary<string,object> c,string key,double fallback,double min,double max){
         object raw; double v;
         // Unparsable or out-of-range values yield the fallback rather than being clamped.

@@ -230,7 +230,7 @@ internal sealed class FanBackendSelector : System.IDisposable
         }
     }
 
-    private static FanBackendPlan Discover(
+    internal static FanBackendPlan Discover(
         string state, System.Func<bool> cpuMetadata,
         System.Func<bool> desktopMetadata)
     {
