@@ -83,11 +83,69 @@ internal static partial class ProductInstaller
             } catch(IOException) { if(attempt>=19)throw; Thread.Sleep(100); }
         }
     }
+    // English for each Portuguese source text given to T(); "pt" below maps each source to itself.
+    private static readonly Dictionary<string,string> EnglishMessages = new Dictionary<string,string> {
+        {"A instalação requer administrador.","Installation requires administrator rights."},
+        {"A remoção requer administrador.","Removal requires administrator rights."},
+        {"A verificação de requisitos não terminou. Nenhum monitor foi iniciado.","The requirements check did not finish. No monitor was started."},
+        {"Alterar pasta","Change folder"},
+        {"Aplicativo removido. Dados pessoais e componentes compartilhados preservados.","App removed. Personal data and shared components were preserved."},
+        {"Arquivo ausente ou redirecionado: ","Missing or redirected file: "},
+        {"Arquivo duplicado.","Duplicate file."},
+        {"Arquivo não declarado no pacote: ","File not declared in the package: "},
+        {"Arquivos demais no pacote.","Too many files in the package."},
+        {"Assinatura da dependência não validada.","The dependency's signature could not be validated."},
+        {"Caminho de pacote inválido.","Invalid package path."},
+        {"Cancelar","Cancel"},
+        {"Dependência retornou código ","Dependency returned code "},
+        {"Desinstalando…","Uninstalling…"},
+        {"Destino precisa estar vazio.","The destination must be empty."},
+        {"Diretório redirecionado não permitido.","Redirected folder not allowed."},
+        {"Entrada duplicada.","Duplicate entry."},
+        {"Entrada inválida.","Invalid entry."},
+        {"Entrada redirecionada.","Redirected entry."},
+        {"Entradas demais no pacote.","Too many entries in the package."},
+        {"Este computador ou pacote não atende aos requisitos verificados. Consulte o relatório de compatibilidade antes de prosseguir. Código: ","This computer or package does not meet the checked requirements. See the compatibility report before continuing. Code: "},
+        {"Fechar","Close"},
+        {"Hash inválido.","Invalid hash."},
+        {"Hash inválido: ","Invalid hash: "},
+        {"Há um monitor em execução. Ele foi preservado. Feche-o manualmente pelo menu da bandeja antes de instalar ou desinstalar.","A monitor is running. It was left running. Close it from its tray menu before installing or uninstalling."},
+        {"Instalando…","Installing…"},
+        {"Instalar","Install"},
+        {"Instalar MimeVio","Install MimeVio"},
+        {"Instalar ThermoSafeguard","Install ThermoSafeguard"},
+        {"Instalação concluída","Installation complete"},
+        {"Instalação da dependência ainda está pendente.","The dependency's installation is still pending."},
+        {"Manifesto ausente, redirecionado ou grande demais.","Manifest missing, redirected or too large."},
+        {"Manifesto recursivo inválido.","Invalid recursive manifest."},
+        {"Metadados de desenvolvimento ou dados pessoais não são permitidos no pacote para clientes.","Development metadata or personal data are not allowed in a customer package."},
+        {"Modo de desenvolvedor não é permitido no pacote para clientes.","Developer mode is not allowed in a customer package."},
+        {"Não foi possível confirmar se há um monitor em execução. Instalação ou remoção interrompida; nenhum trabalho foi encerrado.","Could not confirm whether a monitor is running. Installation or removal stopped; no work was ended."},
+        {"Não foi possível instalar","Unable to install"},
+        {"Não foi possível remover o aplicativo.","The app could not be removed."},
+        {"Não foi possível verificar os requisitos do pacote.","The package requirements could not be checked."},
+        {"O ThermoSafeguard será encerrado e desinstalado. Suas configurações e dados pessoais serão preservados. Deseja prosseguir?","ThermoSafeguard will be closed and uninstalled. Your settings and personal data will be preserved. Do you want to continue?"},
+        {"O programa ainda está em execução.","The program is still running."},
+        {"Pacote excedeu limite.","The package exceeded the limit."},
+        {"Pacote fora do destino.","Package outside the destination."},
+        {"Pacote vazio.","Empty package."},
+        {"Plano grátis sem login","Free plan, no sign-in"},
+        {"Produto inválido.","Invalid product."},
+        {"Prosseguir","Continue"},
+        {"Registro WebView2 da máquina não pôde ser confirmado.","The machine's WebView2 registration could not be confirmed."},
+        {"Resposta de requisitos inválida.","Invalid requirements response."},
+        {"Seus dados permanecem neste computador","Your data stays on this computer"},
+        {"Tamanho inválido.","Invalid size."},
+        {"Tamanho inválido: ","Invalid size: "},
+        {"Tentar novamente","Try again"},
+        {"WebView2 para todos os usuários ainda não confirmado.","WebView2 for all users not confirmed yet."},
+        {DescriptionSource,"CPU monitoring, reports and thermal control.\n\nWindows 10/11 64-bit. Python included. Free sensors and WebView2 are installed if missing; WebView2 may need internet access. Free version with fixed tuning; editing the settings is available in the paid plan.\n\nCooler Booster only on validated hardware. Data stays on this computer.\n\nDestination: "},
+    };
     /// <summary>
     /// Outer keys are lowercase language tags and must include "en", which lookups index directly.
     /// Inner keys are the Portuguese source strings.
     /// </summary>
-    private static readonly Dictionary<string,Dictionary<string,string>> InstallerMessages = new Dictionary<string,Dictionary<string,string>>();
+    private static readonly Dictionary<string,Dictionary<string,string>> InstallerMessages = new Dictionary<string,Dictionary<string,string>> { {"en",EnglishMessages}, {"pt",EnglishMessages.Keys.ToDictionary(source=>source)} };
     private static readonly string[] InstallerRtlTags = {
     "ar","arc","ckb","dv","fa","ha","he","khw","ks","mzn","nqo","pa-arab","ps","sd","ug","ur","yi"};
     internal static string ResolveInstallerLanguage(string language) {
