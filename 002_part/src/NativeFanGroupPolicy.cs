@@ -229,7 +229,7 @@ sealed class NativeFanGroupPolicy
     /// The arrays are cloned so callers cannot change the group's selection state. A member whose
     /// identity changed reports a null status.
     /// </summary>
-    public object Status(double at) { lease.Require(Host); return new { available=!terminal && !closed,scope="DESKTOP_FANS",target=Target,kind=Kind,owned=Owned,mode=Mode,error=Error,checked_at=at,
+    public object Status(double at) { lease.Require(Host); return new { available=!terminal && !closed,scope="DESKTOP_FANS",target=Target,kind=Kind,owned=Owned,enabled=Owned,mode=Mode,error=Error,checked_at=at,
         consent_missing=false,member_count=slots.Count,selected=(string[])selected.Clone(),waiting=(string[])waiting.Clone(),
         members=slots.Select(s => new { target=s.Member.Target,role=s.Member.Role,status=s.Actor==null || !Identity(s)?null:s.Actor.Status(at,"STANDARD") }).ToArray() }; }
     public void Close() {

@@ -62,15 +62,15 @@ internal sealed class NativeFanGroupSession : IDisposable {
       catch(NativeFanDiscoveryPending pending) { if(recovery != null) throw; long due = clock.ElapsedMilliseconds + FanProviderReadiness.DelayMilliseconds(Math.Min(++attempt, 4)); lock(sync) { error = pending.Message; while(!stop) { long remains = due - clock.ElapsedMilliseconds; if(remains <= 0) break; Monitor.Wait(sync, (int)Math.Min(remains, 60000)); } if(stop) return null; } } } }
   private void Publish(NativeFanGroupPolicy policy) {
     var raw = Copy(policy.Status(Epoch(utc()))); List<string> eligible = new List<string>(); string diagnostic = "";
-    if(raw.TryGetValue("channels", out object arrayObject))
+    if(raw.TryGetValue("members", out object arrayObject))
       foreach(object item in (System.Collections.IEnumerable)arrayObject) {
-        if(!(item is Dictionary<string,object> member) || !member.TryGetValue("state", out object stateObject) || !(stateObject is Dictionary<string,object> state)) continue;
-        // A channel is eligible only if available is exactly true and rpm is a finite number from
+        if(!(item is Dictionary<string,object> member) || !member.TryGetValue("status", out object stateObject) || !(stateObject is Dictionary<string,object> state)) continue;
+        // A channel is eligible only if supported is exactly true and rpm is a finite number from
         // 100 to 1,000,000.
-        bool usable = state.TryGetValue("available", out object available) && object.Equals(available,true) && state.TryGetValue("rpm", out object rpm) &&
+        bool usable = state.TryGetValue("supported", out object available) && object.Equals(available,true) && state.TryGetValue("rpm", out object rpm) &&
           (rpm is int || rpm is double || rpm is decimal) && !double.IsNaN(Convert.ToDouble(rpm)) && !double.IsInfinity(Convert.ToDouble(rpm)) && Convert.ToDouble(rpm)>=100 && Convert.ToDouble(rpm)<=1000000;
         // A channel whose register mode and command both read 0 is treated as unusable.
-        if(state.TryGetValue("register_mode", out object register) && state.TryGetValue("register_command", out object registerCommand) && object.Equals(register,0) && object.Equals(registerCommand,0)) usable = false;
+        if(state.TryGetValue("raw_mode", out object register) && state.TryGetValue("raw_command", out object registerCommand) && object.Equals(register,0) && object.Equals(registerCommand,0)) usable = false;
         if(usable) eligible.Add((string)member["target"]); else if(state.TryGetValue("error", out object message) && message is string text) diagnostic = text;
       }
     // When no channel is eligible, the group is reported unavailable.

@@ -442,7 +442,7 @@ class FirmwareFanSwitchPolicy : IDisposable {
     catch (Exception e) { blocked = true; Mode = "ERROR"; Error = e.GetBaseException().Message; }
   }
   public object Status() {
-    return new { scope = "SYSTEM_FANS", requested = false, owned = owned, mode = Mode, error = Error, target = channel.TargetId,
+    return new { scope = "SYSTEM_FANS", requested = false, owned = owned, enabled = owned, mode = Mode, error = Error, target = channel.TargetId,
       firmware_fullspeed = current, original_fullspeed = owned ? (bool?)original : null, gpu_control = "FAN_ONLY_NO_POWER_OR_CLOCK_CONTROL" };
   }
   public void Dispose() {
