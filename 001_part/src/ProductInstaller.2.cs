@@ -16,6 +16,18 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
 internal static partial class ProductInstaller {
+  private const string RunKey=@"Software\Microsoft\Windows\CurrentVersion\Run";
+  /// <summary>
+  /// The registration values an update writes, so that a failed commit can put back each one as it
+  /// was, or delete it where it was absent.
+  /// </summary>
+  private static readonly string[] UpdateValueNames={"DisplayVersion","AcceptedTermsVersion","AcceptedTermsLanguage","AcceptedTermsSha256","AcceptedTermsAtUtc","UpdateRollbackPath","UpdateRollbackManifestSha256","UpdateRollbackInstallerSha256"};
+  private static Dictionary<string,object> RemovalManifest(string root) {
+    // Only a customer manifest of this product names the files a removal may delete.
+    NoLink(root);var manifest=LoadManifest(root);CheckCustomerMetadata(manifest);
+    if(Convert.ToString(manifest["product"])!="MonitorPC")throw new InvalidDataException(T("Produto inválido."));
+    return manifest;
+  }
   private static void RemovePackageFiles(string root) {
     var manifest=RemovalManifest(root); var files=new List<string>(); var dirs=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     foreach(var f in (System.Collections.IEnumerable)manifest["files"]) files.Add(SafePath(root,Convert.ToString(((Dictionary<string,object>)f)["path"])));
@@ -68,8 +80,18 @@ internal static partial class ProductInstaller {
     try{
       var l=(IShellLinkW)link;
       l.SetPath(Path.Combine(Root,"MimeVio.exe"));l.SetWorkingDirectory(Root);l.SetArguments("");l.SetIconLocation(Path.Combine(Root,"MimeVio.exe"),0);
-      var f=(System.Runtime.InteropServices.ComTypes.IPersistFile)link;f.Save(Path.Combine(directory,"MimeVio.lnk"),true);
+      var f=(System.Runtime.InteropServices.ComTypes.IPersistFile)link;f.Save(Path.Combine(directory,"ThermoSafeguard.lnk"),true);
     }finally{Marshal.FinalReleaseComObject(link);}
+  }
+  private static void RemoveOwnedShortcut(string path) {
+    if(!File.Exists(path))return;
+    var link=ShellLink();var target=new StringBuilder(260);
+    try{((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Load(path,0);((IShellLinkW)link).GetPath(target,target.Capacity,IntPtr.Zero,0);}finally{Marshal.FinalReleaseComObject(link);}
+    // A shortcut is owned only while it still starts this installation's MimeVio.exe. The Start
+    // menu folder goes with its last shortcut.
+    if(!string.Equals(target.ToString(),Path.Combine(Root,"MimeVio.exe"),StringComparison.OrdinalIgnoreCase))return;
+    DeleteOwnedFile(path);string folder=Path.GetDirectoryName(path);
+    if(Path.GetFileName(folder)=="ThermoSafeguard"&&!Directory.EnumerateFileSystemEntries(folder).Any())Directory.Delete(folder,false);
   }
   private static Dictionary<string, object> Readiness(string root) {
     Verify(root);string python=SafePath(root,"runtime/python/python.exe");string script=SafePath(root,"install_readiness.py");
@@ -110,6 +132,93 @@ internal static partial class ProductInstaller {
     foreach(var item in (System.Collections.IEnumerable)report["blockers"]){string blocker=Convert.ToString(item);if(beforeDependencies&&blocker=="WEBVIEW2_RUNTIME_REQUIRED_OR_UNCONFIRMED"){var webview=(Dictionary<string,object>)report["webview2"];if(Convert.ToString(webview["status"])=="MISSING"){repairable=true;continue;}}throw new InvalidOperationException(T("Este computador ou pacote não atende aos requisitos verificados. Consulte o relatório de compatibilidade antes de prosseguir. Código: ")+blocker);}
     return repairable;
   }
+  private static void Install() {
+    // Refusals come first: an elevated run, a valid destination, nothing of the product running.
+    if(!Admin())throw new InvalidOperationException(T("A instalação requer administrador."));
+    Root=ValidateDestination(Root);
+    if(UpdateMode){InstallUpdate();return;}
+    Busy();
+    if(Directory.Exists(Root)&&Directory.EnumerateFileSystemEntries(Root).Any())throw new InvalidOperationException(T("Destino precisa estar vazio."));
+    var staged=new StagedPackage{staging=Root+".staging-"+Guid.NewGuid().ToString("N")};
+    try{
+      WorkSlice(0,400,staged.ExtractPackage);
+      // The copy is locked down and checked again before anything in it runs.
+      Protect(staged.staging);WorkSlice(400,500,staged.VerifyPackage);
+      bool webview=false;WorkSlice(500,550,()=>webview=CheckReadiness(staged.staging,true));
+      if(webview)WorkSlice(550,800,()=>{
+        Prerequisite(SafePath(staged.staging,"MicrosoftEdgeWebview2Setup.exe"),"/silent /install");
+        CheckReadiness(staged.staging,false);if(!MachineWebViewPresent())throw new InvalidOperationException(T("WebView2 para todos os usuários ainda não confirmado."));
+      });
+      if(Directory.Exists(Root))Directory.Delete(Root,false);
+      Directory.Move(staged.staging,Root);
+    }catch(Exception error){
+      // A dependency setup still running from the staging copy keeps it in place.
+      if(!error.Data.Contains("dependency_pending"))DiscardStaging(staged.staging);
+      throw;
+    }
+    WorkSlice(800,1000,()=>{
+      File.Copy(Assembly.GetExecutingAssembly().Location,Path.Combine(Root,"Uninstall.exe"),false);
+      using(RegistryKey key=Registry.LocalMachine.CreateSubKey(RegistryPath)){
+        key.SetValue("DisplayName","MimeVio");key.SetValue("Publisher","MimeVio");key.SetValue("DisplayVersion",Convert.ToString(LoadManifest(Root)["version"]));
+        key.SetValue("InstallLocation",Root);key.SetValue("UninstallString","\""+Path.Combine(Root,"Uninstall.exe")+"\" --uninstall");key.SetValue("DisplayIcon",Path.Combine(Root,"MimeVio.exe"));
+        key.SetValue("AcceptedTermsVersion",TermsVersion());key.SetValue("AcceptedTermsLanguage",InstallerLanguage);
+        using(MemoryStream terms=new MemoryStream(Encoding.UTF8.GetBytes(TermsText())))key.SetValue("AcceptedTermsSha256",Sha(terms));
+        key.SetValue("AcceptedTermsAtUtc",DateTime.UtcNow.ToString("o"));
+        // The installation is registered before the shortcuts, so a failed shortcut still leaves it
+        // removable. Each one is recorded once it exists, and an update keeps what is recorded.
+        key.SetValue("StartMenuShortcutCreated",0);key.SetValue("DesktopShortcutCreated",0);
+        if(StartMenuShortcut){Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),"ThermoSafeguard"));key.SetValue("StartMenuShortcutCreated",1);}
+        if(DesktopShortcut){Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory));key.SetValue("DesktopShortcutCreated",1);}
+      }
+    });
+    CompleteProgress();
+  }
+  private static void InstallUpdate() {
+    // Until the commit moves it aside, the previous version stays preserved in Root.
+    UpdateRestored=true;UpdateStopped=false;
+    var session=new UpdateSession{staging=Root+".staging-"+Guid.NewGuid().ToString("N"),rollback=Root+".rollback"};
+    using(RegistryKey key=Registry.LocalMachine.OpenSubKey(RegistryPath)){
+      if(!OwnRegistration(key))throw new InvalidDataException(UpdateText("Atualizações pelo aplicativo exigem uma instalação registrada.","App updates require a registered installation."));
+      session.previous=key.GetValueNames().ToDictionary(name=>name,name=>key.GetValue(name),StringComparer.OrdinalIgnoreCase);
+    }
+    using(RegistryKey run=Registry.CurrentUser.OpenSubKey(RunKey))session.previousStartup=run==null?null:run.GetValue("MonitorPC") as string;
+    // An app update must come from the monitor still running from Root; an offline one needs none.
+    Dictionary<string,object> life=null;
+    if(OfflineUpdateMode)Busy();
+    else{life=UninstallLifecycle();if(!UpdateOwnerMatches(life,UpdateTicket,Root))throw new InvalidDataException(UpdateText("Identidade da atualização inválida.","Invalid update identity."));VerifyManualUpdateProcess(life);}
+    try{
+      // A cleared recovery copy leaves the registration too.
+      WorkSlice(0,50,()=>{session.ClearRollbackRegistration();using(RegistryKey key=Registry.LocalMachine.OpenSubKey(RegistryPath,true))foreach(string name in key.GetValueNames())if(!session.previous.ContainsKey(name))key.DeleteValue(name,false);});
+      WorkSlice(50,400,session.ExtractStaging);
+      Protect(session.staging);
+      WorkSlice(400,500,session.CheckStagingReady);
+      // The monitor is asked to close only now that the new version is ready. It closes itself, so
+      // it restores the fans first, and none of its fan restorations may remain pending.
+      if(life!=null)WorkSlice(500,600,()=>{
+        using(Process owner=Process.GetProcessById(Convert.ToInt32(life["pid"]))){
+          LocalUpdateDocument("/api/shutdown",new Dictionary<string,object>{{"execution_id",UpdateTicket["execution_id"]},{"nonce",UpdateTicket["nonce"]}},Convert.ToString(UpdateTicket["api_token"]));
+          if(!owner.WaitForExit(60000))throw new InvalidOperationException(T("O programa ainda está em execução."));
+        }
+        UpdateStopped=true;
+        InstallerFanRestoration.Verify(InstallerFanRestoration.DataRoot(life));
+      });
+      Busy();
+      // The digests of the copy about to become the recovery copy let a later run confirm it.
+      var recorder=new RegistrationRecorder{updateState=session,manifestHash=FileDigest(Path.Combine(Root,"package-manifest.json")),installerHash=FileDigest(Path.Combine(Root,"Uninstall.exe"))};
+      WorkSlice(600,1000,recorder.CommitRegistration);
+    }catch(Exception){
+      // Once the previous version is back, its startup entry is put back too.
+      if(UpdateRestored&&session.startupChanged)using(RegistryKey run=Registry.CurrentUser.CreateSubKey(RunKey)){if(session.previousStartup==null)run.DeleteValue("MonitorPC",false);else run.SetValue("MonitorPC",session.previousStartup);}
+      DiscardStaging(session.staging);
+      throw;
+    }
+    CompleteProgress();
+  }
+  /// <summary>
+  /// Removes a staging copy left by a failed run. A failed cleanup never hides the failure that
+  /// called it.
+  /// </summary>
+  private static void DiscardStaging(string staging){try{if(Directory.Exists(staging)){RemovePackageFiles(staging);Directory.Delete(staging,false);}}catch(Exception){}}
 
   private static string UpdateText(string pt, string en) {
     // The language comes from the installer setting, then the requested language, then the UI
@@ -121,7 +230,7 @@ internal static partial class ProductInstaller {
   /// flag, only the same user account can decrypt the ticket.
   /// </summary>
   private static byte[] UnprotectUpdateTicket(byte[] encrypted) {
-    var input=new UpdateBlob{Length=encrypted.Length,Data=Marshal.AllocHGlobal(encrypted.Length)},output=new UpdateBlob();
+    UpdateBlob input=new UpdateBlob{Length=encrypted.Length,Data=Marshal.AllocHGlobal(encrypted.Length)},output=new UpdateBlob();
     try{
       Marshal.Copy(encrypted,0,input.Data,encrypted.Length);
       if(!CryptUnprotectData(ref input,IntPtr.Zero,IntPtr.Zero,IntPtr.Zero,IntPtr.Zero,1,out output))
@@ -138,7 +247,7 @@ internal static partial class ProductInstaller {
     }
   }
   private static byte[] ProtectUpdateTicket(byte[] bytes) {
-    var input=new UpdateBlob{Length=bytes.Length,Data=Marshal.AllocHGlobal(bytes.Length)},output=new UpdateBlob();
+    UpdateBlob input=new UpdateBlob{Length=bytes.Length,Data=Marshal.AllocHGlobal(bytes.Length)},output=new UpdateBlob();
     try{
       Marshal.Copy(bytes,0,input.Data,bytes.Length);
       if(!CryptProtectData(ref input,IntPtr.Zero,IntPtr.Zero,IntPtr.Zero,IntPtr.Zero,1,out output))
@@ -173,7 +282,7 @@ internal static partial class ProductInstaller {
       lifecycle=new Dictionary<string,object>{{"pid",Process.GetCurrentProcess().Id},{"execution_id",Guid.NewGuid().ToString("N")}};
       session=new Dictionary<string,object>{{"token",Guid.NewGuid().ToString("N")+Guid.NewGuid().ToString("N")}};
     }else{
-      if(!UninstallOwnerMatches(lifecycle,lifecycle))return;
+      if(!UpdateOwnerMatches(lifecycle,lifecycle,Root))return;
       VerifyManualUpdateProcess(lifecycle);
       session=LocalUpdateDocument("/api/session",null,null);
       if(Convert.ToString(session["execution_id"])!=Convert.ToString(lifecycle["execution_id"]))
@@ -289,5 +398,72 @@ internal static partial class ProductInstaller {
       lifecycle.TryGetValue("execution_id",out id)&&Convert.ToString(id)==Convert.ToString(ticket["execution_id"])&&
       lifecycle.TryGetValue("installation_root",out installRoot)&&
       string.Equals(Path.GetFullPath(Convert.ToString(installRoot)).TrimEnd('\\'),Path.GetFullPath(root).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase);
+  }
+  private static bool OwnRegistration(RegistryKey key) {
+    // The registration is this product's only while it names MimeVio and points at Root and at the
+    // Uninstall.exe inside it, as Install writes them.
+    return key!=null&&Convert.ToString(key.GetValue("DisplayName"))=="MimeVio"&&Convert.ToString(key.GetValue("Publisher"))=="MimeVio"&&
+      string.Equals(Convert.ToString(key.GetValue("InstallLocation")),Root,StringComparison.OrdinalIgnoreCase)&&
+      string.Equals(Convert.ToString(key.GetValue("UninstallString")),"\""+Path.Combine(Root,"Uninstall.exe")+"\" --uninstall",StringComparison.OrdinalIgnoreCase);
+  }
+  private static Dictionary<string,object> UninstallLifecycle() {
+    // No monitor listening means no lifecycle. A listener that is not a confirmed monitor stops here.
+    string state=MonitorPresence("http://127.0.0.1:8767/api/lifecycle");
+    if(state=="ABSENT")return null;
+    if(state!="ACTIVE")throw new InvalidOperationException(T("Não foi possível confirmar se há um monitor em execução. Instalação ou remoção interrompida; nenhum trabalho foi encerrado."));
+    return LocalUpdateDocument("/api/lifecycle");
+  }
+  private static bool ApplyKnownStartup(string known) {
+    // Start with Windows stays as the user had it: only an entry of this installation is written
+    // back. The result tells a rollback whether the previous value must be put back.
+    if(!OwnStartupCommand(known))return false;
+    string command="\""+Path.Combine(Root,"MimeVio.exe")+"\" --tray";
+    using(RegistryKey run=Registry.CurrentUser.CreateSubKey(RunKey)){if(Convert.ToString(run.GetValue("MonitorPC",""))==command)return false;run.SetValue("MonitorPC",command);return true;}
+  }
+  private static void CommitUpdate(string staging,string rollback,Action commit) {
+    var snapshot=new ValueSnapshot();
+    using(RegistryKey key=Registry.LocalMachine.OpenSubKey(RegistryPath))snapshot.original=UpdateValueNames.ToDictionary(name=>name,name=>key.GetValue(name));
+    // The previous version moves aside whole and comes back whole if the commit or the check of the
+    // new version fails.
+    Directory.Move(Root,rollback);UpdateRestored=false;
+    try{
+      Directory.Move(staging,Root);
+      try{WorkSlice(0,100,commit);WorkSlice(100,500,()=>AuthenticateInstalled(Root));}
+      catch{
+        using(RegistryKey key=Registry.LocalMachine.OpenSubKey(RegistryPath,true))foreach(string name in UpdateValueNames)if(snapshot.HasNullValue(name))key.DeleteValue(name,false);else key.SetValue(name,snapshot.original[name]);
+        DeleteOwnedFile(Path.Combine(Root,"Uninstall.exe"));Directory.Move(Root,staging);
+        throw;
+      }
+    }catch{Directory.Move(rollback,Root);UpdateRestored=true;throw;}
+    // The update stands from here. A recovery copy that cannot be removed yet is retried later.
+    var cleaner=new RollbackCleaner{rollback=rollback};
+    try{WorkSlice(500,1000,cleaner.CleanupRollback);}catch{UpdateCleanupPending=true;throw;}
+  }
+  private static void AuthenticateInstalled(string root) {
+    NoLink(root);string installer=Path.Combine(root,"Uninstall.exe");
+    if(!File.Exists(installer)||(File.GetAttributes(installer)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException(T("Produto inválido."));
+    // The installer copy vouches for the installed manifest through the payload it carries. A
+    // reflection-only load stays until its domain unloads, so it is read in a domain of its own.
+    AppDomain domain=AppDomain.CreateDomain("InstalledPackageAuthority");string hash;
+    try{hash=((InstalledPackageAuthority)domain.CreateInstanceFromAndUnwrap(typeof(InstalledPackageAuthority).Assembly.Location,typeof(InstalledPackageAuthority).FullName)).ManifestHash(installer);}
+    finally{AppDomain.Unload(domain);}
+    if(hash!=FileDigest(Path.Combine(root,"package-manifest.json")))throw new InvalidDataException(T("Produto inválido."));
+    VerifyInventory(root,true);
+  }
+  private static void CleanupRollback(string rollback) {
+    rollback=Path.GetFullPath(rollback).TrimEnd('\\');NoLink(rollback);if(!Directory.Exists(rollback))return;
+    string installer=Path.Combine(rollback,"Uninstall.exe"),manifest=Path.Combine(rollback,"package-manifest.json");
+    // Only the copy the registration records, by path and digests, may be deleted.
+    using(RegistryKey key=Registry.LocalMachine.OpenSubKey(RegistryPath))
+      if(!OwnRegistration(key)||!string.Equals(Convert.ToString(key.GetValue("UpdateRollbackPath","")),rollback,StringComparison.OrdinalIgnoreCase)||FileDigest(manifest)!=Convert.ToString(key.GetValue("UpdateRollbackManifestSha256",""))||
+         File.Exists(installer)&&FileDigest(installer)!=Convert.ToString(key.GetValue("UpdateRollbackInstallerSha256","")))
+        throw new InvalidDataException("Unregistered recovery directory preserved");
+    var remover=new FileRemover{root=rollback,directories=new HashSet<string>(StringComparer.OrdinalIgnoreCase),rows=((System.Collections.IEnumerable)RemovalManifest(rollback)["files"]).Cast<Dictionary<string,object>>().ToArray()};
+    // While its Uninstall.exe remains, the copy must prove itself whole. It goes first, so a retry
+    // after a partial removal checks what is left against the manifest.
+    WorkSlice(0,400,File.Exists(installer)?(Action)remover.AuthenticateInstalled2:remover.VerifyInventory2);
+    DeleteOwnedFile(installer);WorkSlice(400,1000,remover.DeleteOwnedFiles);DeleteOwnedFile(manifest);
+    foreach(string directory in remover.directories.OrderByDescending(d=>d.Length))if(Directory.Exists(directory)&&!Directory.EnumerateFileSystemEntries(directory).Any())Directory.Delete(directory,false);
+    Directory.Delete(rollback,false);
   }
 }

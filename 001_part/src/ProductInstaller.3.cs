@@ -43,6 +43,9 @@ internal static partial class ProductInstaller
         // A language given on the command line wins over the UI culture. Either way it goes
         // through AgreementLanguage.
         InstallerLanguage = AgreementLanguage(RequestedLanguage ?? System.Globalization.CultureInfo.CurrentUICulture.Name);
+        // A fresh install with no folder chosen yet starts at Program Files\ThermoSafeguard. It is
+        // validated with any other destination when the install begins, not here.
+        if (Root == null) Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ThermoSafeguard");
         flow.installing = false; flow.finished = false;
         flow.updateResumed = false; flow.oldResumed = false;
         flow.page = 0;
@@ -170,8 +173,8 @@ internal static partial class ProductInstaller
         flow.busy = flow.SetInstalling;
         flow.resumeUpdated = flow.LaunchInstalledOnce;
         flow.resumeOld = flow.LaunchRestoredOnce;
-        flow.begin = flow.BeginInstallAsync;
-        flow.primary.Click += flow.OnPrimaryClick;
+        flow.begin = flow.ChildWaitWorkflow;
+        flow.primary.Click += flow.PrimaryClickWorkflow;
         flow.cancel.Click += flow.OnCancelClick;
         flow.back.Click += flow.OnBackClick;
         flow.start.Click += flow.OnFinishClick;
@@ -188,7 +191,7 @@ internal static partial class ProductInstaller
         flow.form.CancelButton = flow.cancel;
         flow.form.FormClosing += flow.OnWizardClosing;
         flow.form.FormClosed += flow.OnWizardClosedDispose;
-        flow.form.Shown += flow.OnShown;
+        flow.form.Shown += flow.ShowFormStateMachine;
         flow.form.ResumeLayout(true);
         return flow.form;
     }

@@ -29,6 +29,7 @@ internal static partial class ProductInstaller
     private const string DescriptionSource = "Monitoramento, relatórios e controle térmico da CPU.\n\nWindows10/11 de64bits. Python incluído. Sensores e WebView2 gratuitos serão instalados se ausentes; WebView2 pode precisar de internet. Versão grátis com regulagem fixa; edição dos ajustes disponível no plano pago.\n\nCooler Booster disponível somente em hardware validado. Dados permanecem neste computador.\n\nDestino: ";
     private static int ProgressValue; private static int ProgressFrom;
     private static bool UpdateCleanupPending;
+    private static bool UpdateRestored; private static bool UpdateStopped;
     private static string InstallerLanguage; private static string RequestedLanguage; private static string UpdateTicketPath;
     private static Dictionary<string, object> UpdateTicket;
     private static string AcceptedTermsVersion;
@@ -182,6 +183,7 @@ internal static partial class ProductInstaller
         return new Size(Math.Min(550,available.Width),(int)Math.Min(available.Height,Math.Max(275L,textHeight+120L)));
     }
     private static string Sha(Stream stream){using(var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}
+    private static string FileDigest(string path){using(var stream=File.OpenRead(path)) return Sha(stream);}
     /// <summary>
     /// Checks every existing ancestor up to the drive root. Components that do not exist yet are
     /// skipped.

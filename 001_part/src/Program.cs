@@ -335,14 +335,15 @@ static partial class ProductInstaller
 				progressTimer.Stop();
 				progress.Value = CurrentProgress;
 				busy = false;
-				finished = true;
+				finished = Equals(form.Tag, 0);
 				progress.Visible = true;
-				proceed.Enabled = true;
-				proceed.Text = T("Fechar");
-				cancel.Visible = false;
-				// Enter and Esc both close once removal has ended.
+				proceed.Enabled = cancel.Enabled = true;
+				// After a failure the same button retries and cancel closes. Once removed, Enter and
+				// Esc both close.
+				proceed.Text = T(finished ? "Fechar" : "Tentar novamente");
+				cancel.Visible = !finished;
 				form.AcceptButton = proceed;
-				form.CancelButton = proceed;
+				form.CancelButton = finished ? proceed : cancel;
 			}
 		}
 

@@ -107,38 +107,13 @@ internal static partial class ProductInstaller
         root.Controls.Add(progress, 0, 1);
         root.Controls.Add(buttons, 0, 2);
         form.Controls.Add(root);
-        bool busy = false, finished = false;
-        var progressTimer = new Timer { Interval = 100 };
-        // The bar moves by time alone, not by work done. Each 100 ms tick adds 1/18 of the
-        // remaining distance, with a minimum of 1. For example, it adds 55 at 0 and 5 at 900. The
-        // minimum step lets it eventually reach 1000.
-        progressTimer.Tick += delegate { var remaining = progress.Maximum - progress.Value; progress.Value = Math.Min(progress.Maximum, progress.Value + Math.Max(1, remaining / 18)); };
-        form.FormClosed += delegate { progressTimer.Stop(); progressTimer.Dispose(); };
-        proceed.Click += delegate
-        {
-            // This ignores repeated clicks while a removal is running.
-            if (busy) return;
-            busy = true; proceed.Enabled = false; cancel.Visible = false; progress.Visible = true; progressTimer.Start(); form.Cursor = Cursors.WaitCursor;
-            workTask = Task.Factory.StartNew(RemoveInstalledContents);
-            workTask.ContinueWith(completed =>
-            {
-                // ContinueWith runs on a pool thread, so control updates are marshalled to the UI
-                // thread.
-                form.BeginInvoke(new Action(() =>
-                {
-                    progressTimer.Stop(); form.Cursor = Cursors.Default; proceed.Enabled = true; closeAllowed = true;
-                    // On failure the dialog goes back to an idle state, with proceed becoming
-                    // "retry". The task's exception is an AggregateException, so the inner one is
-                    // shown.
-                    if (completed.IsFaulted) { busy = false; proceed.Text = T("Tentar novamente"); proceed.Visible = true; cancel.Visible = true; form.AcceptButton = proceed; form.CancelButton = cancel; workTask = null; closeAllowed = false; MessageBox.Show(completed.Exception.InnerException.Message, "ThermoSafeguard", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
-                    progress.Value = progress.Maximum; finished = true; form.Close();
-                }));
-            });
-        };
-        cancel.Click += delegate { form.Close(); };
-        // Closing is refused while removal is in progress, unless the completion handler has
-        // allowed it.
-        form.FormClosing += delegate(object sender, FormClosingEventArgs e) { if (busy && !finished && !closeAllowed) e.Cancel = true; };
+        // The dialog shows the real progress and the result, and after a failure offers a retry.
+        var dialog = new UninstallDialog { form = form, text = text, progress = progress, proceed = proceed, cancel = cancel, progressTimer = new Timer { Interval = 100 } };
+        dialog.progressTimer.Tick += dialog.OnProgressTick;
+        form.FormClosed += dialog.OnFormClosedDispose;
+        proceed.Click += dialog.OnProceedClick;
+        cancel.Click += dialog.OnCloseClick;
+        form.FormClosing += dialog.OnFormClosing;
         form.AcceptButton = proceed;
         form.CancelButton = cancel;
         return form;
@@ -152,6 +127,78 @@ internal static partial class ProductInstaller
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         using (var form = CreateUninstallForm()) Application.Run(form);
+    }
+
+    private static void StartUninstallWorker()
+    {
+        // The worker runs from a copy in a fresh temp folder, so Root\Uninstall.exe and the folder
+        // itself are free to go. It is given this process's id and start time to wait for.
+        var folder = Path.Combine(Path.GetTempPath(), "MimeVio-uninstall-" + Guid.NewGuid().ToString("N"));
+        NoLink(folder); Directory.CreateDirectory(folder);
+        var worker = Path.Combine(folder, "Uninstall.exe");
+        File.Copy(Assembly.GetExecutingAssembly().Location, worker, false);
+        using (var self = Process.GetCurrentProcess())
+        using (Process.Start(new ProcessStartInfo(worker, "--uninstall-worker \"" + Root + "\" " + self.Id + " " + self.StartTime.ToFileTimeUtc()) { UseShellExecute = false, WorkingDirectory = folder })) { }
+    }
+
+    private static bool IsUninstallWorker()
+    {
+        // A worker is a copy named Uninstall.exe in a "MimeVio-uninstall-" + 32 hex digits folder
+        // directly under the temp folder, as StartUninstallWorker makes it.
+        var exe = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
+        var folder = Path.GetFileName(Path.GetDirectoryName(exe));
+        return folder.Length == 50 && folder.StartsWith("MimeVio-uninstall-", StringComparison.Ordinal) && folder.Substring(18).All(Uri.IsHexDigit)
+            && string.Equals(exe, Path.GetFullPath(Path.Combine(Path.GetTempPath(), folder, "Uninstall.exe")), StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static void ScheduleUninstallWorkerCleanup()
+    {
+        // A running image cannot delete itself, so the copy and then its emptied folder are deleted
+        // at the next restart (4 = MOVEFILE_DELAY_UNTIL_REBOOT).
+        if (!IsUninstallWorker()) return;
+        var exe = Assembly.GetExecutingAssembly().Location;
+        MoveFileEx(exe, null, 4);
+        MoveFileEx(Path.GetDirectoryName(exe), null, 4);
+    }
+
+    private static void CheckUninstallOwner()
+    {
+        // The worker removes only the registered installation whose Uninstall.exe it was copied from.
+        using (var key = Registry.LocalMachine.OpenSubKey(RegistryPath))
+            if (!OwnRegistration(key) || FileDigest(Path.Combine(Root, "Uninstall.exe")) != FileDigest(Assembly.GetExecutingAssembly().Location)) throw new InvalidDataException(T("Produto inválido."));
+    }
+
+    private static void WaitUninstallParent()
+    {
+        // The parent runs Root\Uninstall.exe, which can be deleted only once it has exited. A pid with
+        // another start time was reused, so the parent is already gone.
+        Process parent;
+        try { parent = Process.GetProcessById(UninstallParentPid); } catch (ArgumentException) { return; }
+        using (parent)
+        {
+            if (parent.HasExited || parent.StartTime.ToFileTimeUtc() != UninstallParentBorn) return;
+            if (!parent.WaitForExit(30000)) throw new InvalidOperationException(T("O programa ainda está em execução."));
+        }
+    }
+
+    private static void StopForUninstall()
+    {
+        // Nothing is closed by force: a running monitor, or anything still running from the
+        // installation or its staging copy, stops the removal before any file is touched.
+        Busy();
+    }
+
+    private static bool OwnStartupCommand(string value)
+    {
+        // Only the tray start of this installation's MimeVio.exe is the product's own entry.
+        return new TrayLaunchMatcher { value = value }.MatchesTrayCommand("MimeVio.exe");
+    }
+
+    private static void RemoveOwnedRegistration(RegistryKey hive, string path)
+    {
+        // A registration that no longer points at this installation is left in place.
+        using (var key = hive.OpenSubKey(path)) if (!OwnRegistration(key)) return;
+        hive.DeleteSubKeyTree(path, false);
     }
 
     private static ProcessStartInfo ElevationStartInfo(string argument)
