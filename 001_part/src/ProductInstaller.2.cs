@@ -170,6 +170,8 @@ internal static partial class ProductInstaller {
         if(StartMenuShortcut){Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),"ThermoSafeguard"));key.SetValue("StartMenuShortcutCreated",1);}
         if(DesktopShortcut){Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory));key.SetValue("DesktopShortcutCreated",1);}
       }
+      // The monitor starts with Windows in the tray; uninstall removes this entry while it is still its own.
+      using(RegistryKey run=Registry.CurrentUser.CreateSubKey(RunKey))run.SetValue("MonitorPC","\""+Path.Combine(Root,"MimeVio.exe")+"\" --tray");
     });
     CompleteProgress();
   }
