@@ -20,8 +20,9 @@ static class SensorHost {
       string data = args[2], state = Path.Combine(data, "state"), file = Path.Combine(state, "reader-snapshot.json");
       MonitorPaths.ValidateOwner(args[0], args[1], data);
       FanBackendSelector.ValidateStateRoot(state);
-      Action<string, byte[]> publish = ReaderSlotPublisher.CreateIndependent(), output = ReaderSlotPublisher.CreateIndependent();
-      Action<string, object> atomic = (path, value) => { MonitorPaths.AssertNoReparse(path); publish(path, Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(value))); };
+      // Each consumer writes through a publisher of its own (ReaderSlotPublisher.CreateIndependent).
+      Func<Action<string, object>> writer = () => { var publish = ReaderSlotPublisher.CreateIndependent(); return (path, value) => { MonitorPaths.AssertNoReparse(path); publish(path, Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(value))); }; };
+      Action<string, object> atomic = writer(); Action<string, byte[]> output = ReaderSlotPublisher.CreateIndependent();
       int owner = int.Parse(args[1]);
       MonitorPaths.Standby(args[3], owner, state, atomic);
       // Hardware opens only from here on, after the previous owner and reader have gone.
@@ -33,12 +34,12 @@ static class SensorHost {
       computer.Open();
       CoolerControl cooler = null; ReaderOutputPump pump = null; FastThermalChannel fast = null;
       try {
-        cooler = new CoolerControl(() => FanBackendOwnership.OpenCpu(state, () => FanDeviceDiscovery.Open(computer)), state, atomic, clock,
+        cooler = new CoolerControl(() => FanBackendOwnership.OpenCpu(state, () => FanDeviceDiscovery.Open(computer)), state, writer(), clock,
           new FanBackendSelector(() => FanBackendSelector.Discover(state, () => FanDeviceDiscovery.HasQualifiedCpuMetadata(computer), () => NativeFanHeaderDiscovery.HasAdditionalMetadata(computer))),
-          plan => new AcerFanControl(AcerFanControl.VerifiedHost(state, plan.Host), () => FanPlatformIdentity.ReadBoot(plan.Host),
+          plan => new AcerFanControl(AcerFanControl.VerifiedHost(state, plan.Host), () => FanProviderReadiness.Discover(() => FanPlatformIdentity.ReadBoot(plan.Host)),
             () => AcerFanControl.OpenQualified(state, plan.Manufacturer, plan.Host, () => AcerFirmwareFanTransport.Open(plan.Manufacturer, plan.Host)),
             () => new AcerFanJournalStore(state, ReaderSlotPublisher.CreateIndependent()), AcerFanControl.ReadConfig),
-          plan => new SystemFanControl(state, atomic, boot, () => SystemFanControl.OpenLocal(state)),
+          plan => new SystemFanControl(state, writer(), boot, () => SystemFanControl.OpenLocal(state)),
           plan => new DesktopFanGroupControl(plan.Host, grant => NativeFanHeaderDiscovery.OpenMembers(computer, grant), DesktopFanGroupControl.IndependentJournal(state),
             () => FanRecoveryInventory.ReadGroup(state), () => FanRecoveryInventory.Check(state, plan.Host, FanBackendScope.Desktop), boot, () => FanPlatformIdentity.ReadBoot(plan.Host)));
         pump = new ReaderOutputPump(bytes => { MonitorPaths.AssertNoReparse(file); output(file, bytes); }, epoch);
