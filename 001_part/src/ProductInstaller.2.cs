@@ -185,9 +185,9 @@ internal static partial class ProductInstaller {
     }
     using(RegistryKey run=Registry.CurrentUser.OpenSubKey(RunKey))session.previousStartup=run==null?null:run.GetValue("MonitorPC") as string;
     // An app update must come from the monitor still running from Root; an offline one needs none.
-    Dictionary<string,object> life=null;
+    Dictionary<string,object> life=null;string fanData=null;
     if(OfflineUpdateMode)Busy();
-    else{life=UninstallLifecycle();if(!UpdateOwnerMatches(life,UpdateTicket,Root))throw new InvalidDataException(UpdateText("Identidade da atualização inválida.","Invalid update identity."));VerifyManualUpdateProcess(life);}
+    else{life=UninstallLifecycle();if(!UpdateOwnerMatches(life,UpdateTicket,Root))throw new InvalidDataException(UpdateText("Identidade da atualização inválida.","Invalid update identity."));VerifyManualUpdateProcess(life);fanData=InstallerFanRestoration.DataRoot(life);}
     try{
       // A cleared recovery copy leaves the registration too.
       WorkSlice(0,50,()=>{session.ClearRollbackRegistration();using(RegistryKey key=Registry.LocalMachine.OpenSubKey(RegistryPath,true))foreach(string name in key.GetValueNames())if(!session.previous.ContainsKey(name))key.DeleteValue(name,false);});
@@ -202,7 +202,7 @@ internal static partial class ProductInstaller {
           if(!owner.WaitForExit(60000))throw new InvalidOperationException(T("O programa ainda está em execução."));
         }
         UpdateStopped=true;
-        InstallerFanRestoration.Verify(InstallerFanRestoration.DataRoot(life));
+        InstallerFanRestoration.Verify(fanData);
       });
       Busy();
       // The digests of the copy about to become the recovery copy let a later run confirm it.
