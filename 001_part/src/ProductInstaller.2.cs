@@ -171,7 +171,7 @@ internal static partial class ProductInstaller {
         if(DesktopShortcut){Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory));key.SetValue("DesktopShortcutCreated",1);}
       }
       // The monitor starts with Windows in the tray; uninstall removes this entry while it is still its own.
-      using(RegistryKey run=Registry.CurrentUser.CreateSubKey(RunKey))run.SetValue("MonitorPC","\""+Path.Combine(Root,"MimeVio.exe")+"\" --tray");
+      using(RegistryKey run=Registry.CurrentUser.CreateSubKey(RunKey))run.SetValue("MonitorPC",TrayCommand());
     });
     CompleteProgress();
   }
@@ -415,11 +415,13 @@ internal static partial class ProductInstaller {
     if(state!="ACTIVE")throw new InvalidOperationException(T("Não foi possível confirmar se há um monitor em execução. Instalação ou remoção interrompida; nenhum trabalho foi encerrado."));
     return LocalUpdateDocument("/api/lifecycle");
   }
+  // The tray start of this installation, as install writes it and TrayLaunchMatcher recognises it.
+  private static string TrayCommand(){return "\""+Path.Combine(Root,"MimeVio.exe")+"\" --tray";}
   private static bool ApplyKnownStartup(string known) {
     // Start with Windows stays as the user had it: only an entry of this installation is written
     // back. The result tells a rollback whether the previous value must be put back.
     if(!OwnStartupCommand(known))return false;
-    string command="\""+Path.Combine(Root,"MimeVio.exe")+"\" --tray";
+    string command=TrayCommand();
     using(RegistryKey run=Registry.CurrentUser.CreateSubKey(RunKey)){if(Convert.ToString(run.GetValue("MonitorPC",""))==command)return false;run.SetValue("MonitorPC",command);return true;}
   }
   private static void CommitUpdate(string staging,string rollback,Action commit) {

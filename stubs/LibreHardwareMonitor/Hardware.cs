@@ -37,6 +37,17 @@ namespace LibreHardwareMonitor.Hardware
         void Update();
     }
 
+    // What the motherboard and the CPU have in common as hardware.
+    public abstract class HardwareItem : IHardware
+    {
+        public string Name { get; protected set; }
+        public Identifier Identifier { get; protected set; }
+        public IHardware Parent { get { return null; } }
+        public IHardware[] SubHardware { get; protected set; }
+        public ISensor[] Sensors { get; protected set; }
+        public abstract void Update();
+    }
+
     public class Computer
     {
         private readonly List<IHardware> hardware = new List<IHardware>();
@@ -51,16 +62,10 @@ namespace LibreHardwareMonitor.Hardware
 
 namespace LibreHardwareMonitor.Hardware.Motherboard
 {
-    public abstract class Motherboard : IHardware
+    public abstract class Motherboard : HardwareItem
     {
         public string Manufacturer { get; protected set; }
         public string Model { get; protected set; }
-        public string Name { get; protected set; }
-        public Identifier Identifier { get; protected set; }
-        public IHardware Parent { get { return null; } }
-        public IHardware[] SubHardware { get; protected set; }
-        public ISensor[] Sensors { get; protected set; }
-        public abstract void Update();
     }
 }
 
@@ -75,15 +80,9 @@ namespace LibreHardwareMonitor.Hardware.Cpu
         public GroupAffinity Affinity { get; set; }
     }
 
-    public abstract class GenericCpu : IHardware
+    public abstract class GenericCpu : HardwareItem
     {
         public CpuId[][] CpuId { get; protected set; }
-        public string Name { get; protected set; }
-        public Identifier Identifier { get; protected set; }
-        public IHardware Parent { get { return null; } }
-        public IHardware[] SubHardware { get; protected set; }
-        public ISensor[] Sensors { get; protected set; }
-        public abstract void Update();
     }
 }
 
