@@ -9,7 +9,7 @@ internal sealed class InstallerConsentBox : CheckBox {
         // right-to-left layout the glyph sits at the right edge.
         if (Enabled) { base.OnPaint(e); return; }
         e.Graphics.Clear(BackColor);
-        CheckBoxState state = CheckBoxState.UncheckedDisabled;
+        CheckBoxState state = CheckState == CheckState.Checked ? CheckBoxState.CheckedDisabled : CheckState == CheckState.Indeterminate ? CheckBoxState.MixedDisabled : CheckBoxState.UncheckedDisabled;
         Size glyph = CheckBoxRenderer.GetGlyphSize(e.Graphics, state);
         bool rtl = RightToLeft == RightToLeft.Yes;
         int x = rtl ? ClientSize.Width - glyph.Width : 0;

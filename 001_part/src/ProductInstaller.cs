@@ -205,7 +205,7 @@ internal static partial class ProductInstaller
     /// right-to-left text.
     /// </summary>
     internal static string PathForLanguage(string path,string language) { return RightToLeftForLanguage(language)?"\u2066"+path+"\u2069":path; }
-    private static string PathForUi(string path) { return PathForLanguage(path,CultureInfo.CurrentUICulture.Name); }
+    private static string PathForUi(string path) { return PathForLanguage(path,InstallerLanguage??CultureInfo.CurrentUICulture.Name); }
     private static DialogResult ShowInstallerMessage(string message,string caption,MessageBoxButtons buttons=MessageBoxButtons.OK,MessageBoxIcon icon=MessageBoxIcon.None)
     {
         MessageBoxOptions options=InstallerIsRtl()?MessageBoxOptions.RightAlign|MessageBoxOptions.RtlReading:0;

@@ -168,7 +168,7 @@ internal sealed class AcerFanSession : IDisposable
                 lock (sync) { if (!stop && generation == gate.Generation) Monitor.Wait(sync, 1000); }
             }
         }
-        catch (Exception failure) { lock (sync) { healthy = false; error = failure.GetBaseException().Message; } }
+        catch (Exception failure) { lock (sync) { healthy = false; error = journalError = failure.GetBaseException().Message; } }
         finally
         {
             // Restoration goes through the policy when there is one; otherwise the channel is only

@@ -202,9 +202,9 @@ internal sealed class DesktopFanGroupControl : IDisposable {
         if(root.TryGetValue("desktop_fans_target", out object targetObject) && targetObject is string) target = (string)targetObject;
         if(root.TryGetValue("desktop_fans_channels", out object selectedObject) && selectedObject is System.Collections.IEnumerable &&
           !(selectedObject is string)) { object[] values = ((System.Collections.IEnumerable)selectedObject).Cast<object>().ToArray();
-          // More than 16 entries or any non-string entry throws, which falls back to the defaults
-          // below.
-          if(values.Length > 16 || values.Any(x => !(x is string))) throw new IOException("Invalid desktop fan selection."); selected = values.Cast<string>().ToArray(); }
+          // More than 16 entries, or any entry that is not a string of 1 to 300 characters, throws,
+          // which falls back to the defaults below.
+          if(values.Length > 16 || values.Any(x => !(x is string id) || id.Length == 0 || id.Length > 300)) throw new IOException("Invalid desktop fan selection."); selected = values.Cast<string>().ToArray(); }
       }
     } catch { mode = "STANDARD"; target = ""; confirmed = false; selected = new string[0]; }
     session.Post(mode, "DESKTOP_FANS", target, confirmed, selected);

@@ -284,7 +284,7 @@ internal sealed class SystemHpFanEndpoint : IHpFanEndpoint, IDisposable {
                         throw new InvalidOperationException("HP invoke output schema changed.");
                     // ReturnValue is optional in the schema. When present, it must pass Success
                     // before OutData is read.
-                    if (output.Properties["ReturnValue"] != null) HpMaxFanProtocol.Success(output["ReturnValue"]);
+                    if (Fields(output).ContainsKey("ReturnValue")) HpMaxFanProtocol.Success(output["ReturnValue"]);
                     using (var reply = output["OutData"] as ManagementBaseObject) {
                         if (reply == null) throw new InvalidOperationException("HP embedded reply missing.");
                         // Data is copied so the returned reply does not share an array with a WMI

@@ -11,8 +11,9 @@ internal static class IntelThermal {
         // value. For example, target 0x00640000 and status 0x801E0000 give tjmax 100, distance 30
         // and temperature_c 70.
         int tjmax=(int)(target>>16)&0xFF, distance=(int)(status>>16)&0x7F;
-        // A target counts only from 50 to 125 °C. The status counts only when its top bit is set.
-        bool validTarget=targetRead && tjmax>=50 && tjmax<=125, valid=statusRead&&(status&0x80000000)!=0;
+        // A target counts only from 50 to 125 °C. A core status counts only when its top bit
+        // (reading valid) is set; the package status has no such bit, so it counts once read.
+        bool validTarget=targetRead && tjmax>=50 && tjmax<=125, valid=statusRead&&(package||(status&0x80000000)!=0);
         return new Dictionary<string,object> {
             {"name",name},{"sampled_at",at},{"scope",package?"package":"core"},
             {"target_read_success",targetRead},{"status_read_success",statusRead},{"valid_temperature",valid},

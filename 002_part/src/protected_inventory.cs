@@ -121,6 +121,7 @@ internal class ProtectedInventory
   private static object Smart()
   {
     var records = new List<object>();
+    var truncated = false;
     try
     {
       // The query is synchronous, and the enumeration is bounded by an 8-second timeout.
@@ -129,9 +130,10 @@ internal class ProtectedInventory
       var query=new ObjectQuery("SELECT InstanceName,VendorSpecific FROM MSStorageDriver_FailurePredictData");
       using (var searcher=new ManagementObjectSearcher(scope, query, options))
         foreach (ManagementObject row in searcher.Get())
+        using (row)
         {
-          // Reports at most 16 devices.
-          if (records.Count>=16) break;
+          // Reports at most 16 devices; a seventeenth marks truncation.
+          if (records.Count>=16) { truncated=true; break; }
           var bytes=row["VendorSpecific"] as byte[];
           var data=new List<object>();
           // ATA SMART has a 2-byte version followed by 30 12-byte vendor attribute entries.
@@ -145,10 +147,9 @@ internal class ProtectedInventory
             // The instance name is cut at its first "__" suffix.
             var instance=Convert.ToString(row["InstanceName"]); var marker=instance.IndexOf("__",StringComparison.Ordinal); if(marker>=0)instance=instance.Substring(0,marker);
             records.Add(new{device=Clip(instance,100),attributes=data,status="READ",note="ATA vendor-specific raw attributes; ID/unit/meaning depend on model/firmware; not a self-test or proof of causality"});
-            row.Dispose();
           }
         }
-      return new{status=records.Count>0?"READ":"EMPTY",records=records,maxDevices=16,truncated=records.Count>=16};
+      return new{status=records.Count>0?"READ":"EMPTY",records=records,maxDevices=16,truncated=truncated};
     }
     catch(Exception ex){ return new{status="UNAVAILABLE",records=records,error=Clip(ex.GetType().Name+": "+ex.Message,300)}; }
   }

@@ -231,7 +231,7 @@ internal sealed class SystemAcerFanEndpoint : IAcerFanEndpoint, IDisposable
             using (ManagementBaseObject output = instance.InvokeMethod(name, parameters, new InvokeMethodOptions { Timeout = Wait })) {
                 if (output == null || AcerFirmwareFanTransport.Shape(Fields(output)) != AcerFirmwareFanTransport.Shape(read ? metadata.GetOut : metadata.SetOut))
                     throw new InvalidOperationException("Acer fan invoke output schema changed.");
-                if (output.Properties["ReturnValue"] != null) {
+                if (Fields(output).ContainsKey("ReturnValue")) {
                     object returnValue = output["ReturnValue"];
                     // A ReturnValue that is present must be a boxed uint equal to 0. Any other
                     // type or value is a failure.

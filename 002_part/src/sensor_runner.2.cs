@@ -75,20 +75,21 @@ internal static class MonitorPaths {
     throw new TimeoutException("Sensor standby expired; hardware never opened.");
   }
   internal static bool AdoptOwner(ref Process parent, ref int parentId, ref DateTime started, string state, Action<string, object> atomic) {
+    Process next=null;
     try {
       Dictionary<string,object> h=Read(Path.Combine(state,"reader-handover.json")); double age=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0-Convert.ToDouble(h["at"]); int nextId=Convert.ToInt32(h["next_pid"]);
       // The handover must come from the current parent, name a different pid, and be 0 to 30
       // seconds old, with 30 included here.
       if(Convert.ToInt32(h["previous_pid"])!=parentId||nextId==parentId||age<0||age>30) return false;
-      ValidateOwner(CodeRoot,nextId.ToString(),DataRoot); Process next=Process.GetProcessById(nextId); DateTime born=next.StartTime.ToUniversalTime();
+      ValidateOwner(CodeRoot,nextId.ToString(),DataRoot); next=Process.GetProcessById(nextId); DateTime born=next.StartTime.ToUniversalTime();
       // Matching the start time ties the pid to the process the handover named, not a later reuse
       // of that number.
       if(born.ToFileTimeUtc()!=Convert.ToInt64(h["next_born"])) { next.Dispose(); return false; }
-      // The old parent is disposed only after the successor passes every check.
+      atomic(Path.Combine(state,"reader-owner.json"),new { pid=Process.GetCurrentProcess().Id,owner=nextId,born=born.ToFileTimeUtc(),reader_held_open=true,at=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0 });
+      // The old parent is disposed only after the successor passes every check and is recorded.
       parent.Dispose(); parent=next; parentId=nextId; started=next.StartTime;
-      atomic(Path.Combine(state,"reader-owner.json"),new { pid=Process.GetCurrentProcess().Id,owner=parentId,born=started.ToUniversalTime().ToFileTimeUtc(),reader_held_open=true,at=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0 });
       return true;
-    } catch { return false; }
+    } catch { if(next!=null) next.Dispose(); return false; }
   }
 }
 internal enum FanBackendScope {

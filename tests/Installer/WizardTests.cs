@@ -61,6 +61,20 @@ public class WizardTests : InstallerTest {
         } finally { Close(form); }
     }
 
+    [Fact]
+    public void LockedConsentBoxStillShowsItsState() {
+        var box = new InstallerConsentBox { Size = new System.Drawing.Size(200, 24), Text = "I accept", Enabled = false };
+        Func<string> paint = () => {
+            using (var image = new System.Drawing.Bitmap(200, 24)) {
+                box.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, 200, 24));
+                return string.Concat(Enumerable.Range(0, 24 * 24).Select(i => image.GetPixel(i % 24, i / 24).ToArgb().ToString("X8")));
+            }
+        };
+        string clear = paint();
+        box.Checked = true;
+        Assert.NotEqual(clear, paint());
+    }
+
     [Theory]
     [InlineData(true, "Instalar")]
     [InlineData(false, "Avançar")]

@@ -86,7 +86,9 @@ public class BackendTests {
         Assert.Equal(new[] { 255, 255 }, new[] { (int)fans[0].Command, (int)fans[1].Command });
         Assert.Equal(new object[] { true, true }, new[] { Kit.P(status, "available"), Kit.P(status, "enabled") });
         Assert.Equal(2, ((System.Collections.ICollection)Kit.P(status, "eligible_targets")).Count);
-        control.Dispose();
+        // A selection naming an empty channel falls back to the defaults, which release the group.
+        Config("cpu_fan_mode", "BOOSTER", "desktop_fans_confirmed", true, "desktop_fans_target", NativeFanGroupPolicy.TargetFor(host, members), "desktop_fans_channels", new[] { "" });
+        try { Until(control, "requested_mode", "STANDARD"); } finally { control.Dispose(); }
         Assert.Equal(new[] { 100, 100 }, new[] { (int)fans[0].Command, (int)fans[1].Command });
         Assert.True(control.HardwareOwnerReleased);
         Assert.Equal(false, envelope["active"]);

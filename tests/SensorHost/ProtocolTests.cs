@@ -73,6 +73,7 @@ public class ProtocolTests {
         Assert.Equal(true, core["critical_temperature_latched"]);
         Assert.Equal(true, package["thermal_event_latched"]);
         Assert.Null(package["external_prochot_active"]);
+        Assert.Equal(70, IntelThermal.Decode(0x00640000, 0x001E0000, true, true, "CPU Package", true, 1)["temperature_c"]);
         var unread = IntelThermal.Decode(0x00640000, 0, true, false, "CPU Core #1", false, 1);
         Assert.Null(unread["thermal_active"]);
         Assert.Null(unread["temperature_c"]);
