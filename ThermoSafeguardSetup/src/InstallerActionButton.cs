@@ -12,7 +12,7 @@ internal sealed class InstallerActionButton : Button {
         if (!Working && !Updated) { base.OnPaint(e); return; }
         var ink = Color.FromArgb(27, 45, 59);
         var edge = Color.FromArgb(82, 115, 135);
-        var text = Color.FromArgb(183, 202, 225);
+        var textColor = Color.FromArgb(183, 202, 225);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // Clearing to the parent colour hides the corners that fall outside the rounded outline.
         e.Graphics.Clear(Parent == null ? ink : Parent.BackColor);
@@ -36,8 +36,8 @@ internal sealed class InstallerActionButton : Button {
         int left = (Width - total) / 2;
         bool rtl = RightToLeft == RightToLeft.Yes;
         int textLeft = (Working && !rtl) ? left + indicator + gap : left;
-        if (Working) using (var pen = new Pen(text, Math.Max(1.5f, indicator / 7f)))
+        if (Working) using (var pen = new Pen(textColor, Math.Max(1.5f, indicator / 7f)))
             e.Graphics.DrawArc(pen, new Rectangle(rtl ? left + textSize.Width + gap : left, (Height - indicator) / 2, indicator, indicator), Angle, 270);
-        TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(textLeft, 0, textSize.Width, Height), text, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | (rtl ? TextFormatFlags.RightToLeft : 0));
+        TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(textLeft, 0, textSize.Width, Height), textColor, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | (rtl ? TextFormatFlags.RightToLeft : 0));
     }
 }

@@ -122,7 +122,7 @@ internal static class InstallerFanRestoration
     /// </summary>
     private static string CanonicalRoot(string path) {
         if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path)) throw new InvalidDataException("Invalid fan data root.");
-        string full = Path.GetFullPath(path), clean = full.TrimEnd('\\');
+        string clean = Path.GetFullPath(path).TrimEnd('\\');
         if (!string.Equals(clean, path.Replace('/', '\\').TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
             || string.Equals(clean, Path.GetPathRoot(clean).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Noncanonical fan data root.");
         return clean;

@@ -331,8 +331,7 @@ internal static partial class ProductInstaller {
     NoLink(Path.GetDirectoryName(path));
     if(!File.Exists(path)||(File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0||new FileInfo(path).Length>32768L)
       throw new InvalidDataException(UpdateText("Pedido de atualização inválido.","Invalid update request."));
-    byte[] encrypted=File.ReadAllBytes(path);
-    byte[] bytes=UnprotectUpdateTicket(encrypted);
+    byte[] bytes=UnprotectUpdateTicket(File.ReadAllBytes(path));
     // Invalid UTF-8 throws instead of being replaced.
     String text=new UTF8Encoding(false,true).GetString(bytes);
     var ticket=new JavaScriptSerializer{MaxJsonLength=16384}.Deserialize<Dictionary<string,object>>(text);
@@ -465,7 +464,7 @@ internal static partial class ProductInstaller {
     var remover=new FileRemover{root=rollback,directories=new HashSet<string>(StringComparer.OrdinalIgnoreCase),rows=((System.Collections.IEnumerable)RemovalManifest(rollback)["files"]).Cast<Dictionary<string,object>>().ToArray()};
     // While its Uninstall.exe remains, the copy must prove itself whole. It goes first, so a retry
     // after a partial removal checks what is left against the manifest.
-    WorkSlice(0,400,File.Exists(installer)?(Action)remover.AuthenticateInstalled2:remover.VerifyInventory2);
+    WorkSlice(0,400,File.Exists(installer)?(Action)remover.AuthenticateRoot:remover.VerifyRemainingInventory);
     DeleteOwnedFile(installer);WorkSlice(400,1000,remover.DeleteOwnedFiles);DeleteOwnedFile(manifest);
     foreach(string directory in remover.directories.OrderByDescending(d=>d.Length))if(Directory.Exists(directory)&&!Directory.EnumerateFileSystemEntries(directory).Any())Directory.Delete(directory,false);
     Directory.Delete(rollback,false);

@@ -16,7 +16,7 @@ using System.Windows.Forms;
 
 internal static partial class ProductInstaller {
     private sealed partial class InstallFlow {
-        internal async Task ChildWaitWorkflow() {
+        internal async Task BeginInstallAsync() {
             // Re-entrancy guard: a second call while running or after finishing does nothing.
             if (installing || finished) return;
             // Consent is taken from the terms checkbox unless the parent process already passed it
@@ -55,18 +55,18 @@ internal static partial class ProductInstaller {
                             // counts only in update mode and launches the restored version with
                             // Tag 1. 0 just closes. Any other code keeps the window open with Tag
                             // 1.
-                            int attempt = childWaiter.child.ExitCode;
-                            if (attempt == StartRequestedExitCode) {
+                            int exitCode = childWaiter.child.ExitCode;
+                            if (exitCode == StartRequestedExitCode) {
                                 LaunchInstalledAsUser();
                                 form.Tag = 0;
                                 busy(false);
                                 form.Close();
-                            } else if (attempt == 21 && UpdateMode) {
+                            } else if (exitCode == 21 && UpdateMode) {
                                 LaunchRestoredAsUser();
                                 form.Tag = 1;
                                 busy(false);
                                 form.Close();
-                            } else if (attempt == 0) {
+                            } else if (exitCode == 0) {
                                 form.Tag = 0;
                                 busy(false);
                                 form.Close();
@@ -110,14 +110,14 @@ internal static partial class ProductInstaller {
                             CompleteProgress();
                         } else Install();
                     });
-                    // After this point exePath holds the reopen error message. Non-null means the
+                    // After this point reopenFailure holds the reopen error message. Non-null means the
                     // updated app did not reopen.
-                    string exePath = null;
+                    string reopenFailure = null;
                     if (UpdateMode) {
                         try {
                             resumeUpdated();
                         } catch (Exception error) {
-                            exePath = error.Message;
+                            reopenFailure = error.Message;
                         }
                     }
                     // After the await, execution is back on the UI thread, so controls can be
@@ -130,7 +130,7 @@ internal static partial class ProductInstaller {
                     heading.ForeColor = Color.FromArgb(110, 219, 197);
                     summary.Text = UpdateMode ? UpdateText("A atualização preservou suas configurações, o plano e os atalhos. O ThermoSafeguard foi reaberto automaticamente.", "The update preserved your settings, plan and shortcuts. ThermoSafeguard was reopened automatically.") : U("success");
                     badges.Visible = local.Visible = pathRow.Visible = shortcuts.Visible = false;
-                    // The summary takes over the five rows left by the controls hidden above.
+                    // The summary spans five rows: its own and the four left by the controls hidden above.
                     optionsPage.SetRowSpan(summary, 5);
                     status.Text = heading.Text + " 100%";
                     // Layout is suspended so the button changes cause a single relayout.
@@ -140,9 +140,9 @@ internal static partial class ProductInstaller {
                         primary.Text = UpdateMode ? UpdateText("Atualizado", "Updated") : T("Fechar");
                         start.Text = UpdateMode ? UpdateText("Concluir", "Done") : U("finish_start");
                         start.Visible = true;
-                        if (UpdateMode && exePath != null) {
+                        if (UpdateMode && reopenFailure != null) {
                             summary.Text = UpdateText("Atualização concluída. Não foi possível reabrir o aplicativo automaticamente.", "Update complete. The app could not be reopened automatically.");
-                            status.Text = U("launch_failed") + " " + exePath;
+                            status.Text = U("launch_failed") + " " + reopenFailure;
                             start.Text = UpdateText("Tentar reabrir", "Try reopening");
                             cancel.Text = UpdateText("Concluir", "Done");
                             cancel.Visible = true;
@@ -200,7 +200,7 @@ internal static partial class ProductInstaller {
         /// async void because this is an event handler. Exceptions from begin are not observed
         /// here.
         /// </summary>
-        internal async void PrimaryClickWorkflow(object sender, EventArgs e) {
+        internal async void OnPrimaryClick(object sender, EventArgs e) {
             if (finished) {
                 // Clear the finished state and bring back the options page so begin runs the
                 // pending cleanup again.
@@ -224,7 +224,7 @@ internal static partial class ProductInstaller {
             await begin();
         }
 
-        internal async void ShowFormStateMachine(object sender, EventArgs e) {
+        internal async void OnShown(object sender, EventArgs e) {
             PresentUpdateForm(form);
             // With consent from the parent, work starts as soon as the form is shown. Otherwise
             // terms focus is posted so it runs after the show completes.
@@ -393,9 +393,9 @@ internal sealed class InstallerTermsBox : RichTextBox {
     }
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern bool GetScrollInfo(IntPtr window, int bar, ref ScrollInfo value);
-    private EventHandler bf;
+    private EventHandler viewChanged;
     private bool queued;
-    internal event EventHandler ViewChanged { add { bf = (EventHandler)Delegate.Combine(bf, value); } remove { bf = (EventHandler)Delegate.Remove(bf, value); } }
+    internal event EventHandler ViewChanged { add { viewChanged = (EventHandler)Delegate.Combine(viewChanged, value); } remove { viewChanged = (EventHandler)Delegate.Remove(viewChanged, value); } }
     internal bool EndVisible() {
         // Before the handle exists, or when the box is shorter than one line, the end counts as
         // not visible. An empty box counts as visible.
@@ -415,7 +415,7 @@ internal sealed class InstallerTermsBox : RichTextBox {
         // callback runs.
         if (queued || !IsHandleCreated || IsDisposed) return;
         queued = true;
-        BeginInvoke((Action)(() => { queued = false; if (!IsDisposed && bf != null) bf(this, EventArgs.Empty); }));
+        BeginInvoke((Action)(() => { queued = false; if (!IsDisposed && viewChanged != null) viewChanged(this, EventArgs.Empty); }));
     }
     protected override void WndProc(ref Message m) {
         // The base runs first so the notification sees the updated scroll state. The messages are

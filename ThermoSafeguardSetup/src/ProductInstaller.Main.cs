@@ -173,8 +173,8 @@ internal static partial class ProductInstaller
         flow.busy = flow.SetInstalling;
         flow.resumeUpdated = flow.LaunchInstalledOnce;
         flow.resumeOld = flow.LaunchRestoredOnce;
-        flow.begin = flow.ChildWaitWorkflow;
-        flow.primary.Click += flow.PrimaryClickWorkflow;
+        flow.begin = flow.BeginInstallAsync;
+        flow.primary.Click += flow.OnPrimaryClick;
         flow.cancel.Click += flow.OnCancelClick;
         flow.back.Click += flow.OnBackClick;
         flow.start.Click += flow.OnFinishClick;
@@ -191,7 +191,7 @@ internal static partial class ProductInstaller
         flow.form.CancelButton = flow.cancel;
         flow.form.FormClosing += flow.OnWizardClosing;
         flow.form.FormClosed += flow.OnWizardClosedDispose;
-        flow.form.Shown += flow.ShowFormStateMachine;
+        flow.form.Shown += flow.OnShown;
         flow.form.ResumeLayout(true);
         return flow.form;
     }
@@ -214,9 +214,9 @@ internal static partial class ProductInstaller
         // Only then is the installed manifest used to vouch for the executable.
         using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
         using (var archive = new ZipArchive(payload, ZipArchiveMode.Read))
-        using (Stream first = archive.GetEntry("package-manifest.json").Open())
-        using (var second = File.OpenRead(Path.Combine(Root, "package-manifest.json")))
-        if (Sha(first) != Sha(second)) throw new InvalidDataException(T("Produto inválido."));
+        using (Stream embedded = archive.GetEntry("package-manifest.json").Open())
+        using (var installed = File.OpenRead(Path.Combine(Root, "package-manifest.json")))
+        if (Sha(embedded) != Sha(installed)) throw new InvalidDataException(T("Produto inválido."));
         var manifest = LoadManifest(Root);
         bool exact = false;
         // If the manifest has no "MimeVio.exe" entry, exact stays false and the launch is
@@ -248,11 +248,10 @@ internal static partial class ProductInstaller
         var values = new List<object>();
         try
         {
-            Type shellType = Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39"));
-            var shellWindows = (DesktopShellWindows)Activator.CreateInstance(shellType); values.Add(shellWindows);
-            object missing = 0, location = new object();
+            var shellWindows = (DesktopShellWindows)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39"))); values.Add(shellWindows);
+            object location = 0, root = new object();
             int handle;
-            object window = shellWindows.FindWindowSW(ref missing, ref location, 8 /*desktop*/, out handle, 1);
+            object window = shellWindows.FindWindowSW(ref location, ref root, 8 /*desktop*/, out handle, 1);
             values.Add(window);
             Guid guid = new Guid("4C96BE40-915C-11CF-99D3-00AA004AE837");
             Guid interfaceId = typeof(DesktopShellBrowser).GUID;

@@ -51,8 +51,7 @@ static partial class ProductInstaller
 
 		public void ExtractPayload()
 		{
-			Assembly assembly = Assembly.GetExecutingAssembly();
-			using (Stream resource = assembly.GetManifestResourceStream("payload.zip"))
+			using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
 			using (ZipArchive archive = new ZipArchive(resource, ZipArchiveMode.Read))
 			{
 				// The entry count and the total declared size are checked before anything is
@@ -127,12 +126,12 @@ static partial class ProductInstaller
 		public int done;
 		public string root;
 
-		public void AuthenticateInstalled2()
+		public void AuthenticateRoot()
 		{
 			AuthenticateInstalled(root);
 		}
 
-		public void VerifyInventory2()
+		public void VerifyRemainingInventory()
 		{
 			VerifyInventoryCore(root, true, true);
 		}

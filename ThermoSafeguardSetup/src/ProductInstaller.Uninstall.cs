@@ -35,7 +35,7 @@ internal static partial class ProductInstaller
             }
         }
         WorkAt(500, 950, () => RemovePackageFiles(Root));
-        using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+        using (var run = Registry.CurrentUser.OpenSubKey(RunKey, true))
             if (run != null && OwnStartupCommand(Convert.ToString(run.GetValue("MonitorPC", "")))) run.DeleteValue("MonitorPC", false);
         // Any scheduler failure is ignored and the uninstall continues. This includes the ProgID
         // not being registered, a failed Connect or a task without actions.
@@ -58,8 +58,7 @@ internal static partial class ProductInstaller
             }
         }
         catch { }
-        var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "ThermoSafeguard", "ThermoSafeguard.lnk");
-        RemoveOwnedShortcut(shortcut);
+        RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "ThermoSafeguard", "ThermoSafeguard.lnk"));
         RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "ThermoSafeguard.lnk"));
         var uninstaller = Path.Combine(Root, "Uninstall.exe");
         NoLink(uninstaller);

@@ -73,7 +73,7 @@ internal static partial class ProductInstaller
         // reported.
         if(!File.Exists(path)){if(Directory.Exists(path))throw new InvalidDataException("Changed cleanup directory preserved");return;}
         NoLink(Path.GetDirectoryName(path));
-        // Retries sharing violations up to 20 times, 100 ms apart, then rethrows. The
+        // Tries up to 20 times, 100 ms apart, on any IOException, then rethrows. The
         // reparse-point check is repeated on every attempt.
         for(int attempt=0;;attempt++)
         {
@@ -392,20 +392,20 @@ internal static partial class ProductInstaller
         var stack=new Stack<string>();stack.Push(Path.GetFullPath(root));int entries=0;long extraBytes=0;string manifest=Path.GetFullPath(Path.Combine(root,"package-manifest.json"));
         while(stack.Count>0)
         {
-            string dir=stack.Pop();NoLink(dir);foreach(string current in Directory.EnumerateFileSystemEntries(dir))
+            string dir=stack.Pop();NoLink(dir);foreach(string file in Directory.EnumerateFileSystemEntries(dir))
             {
-                string file=current;if(++entries>16384)throw new InvalidDataException(T("Entradas demais no pacote."));FileAttributes att=File.GetAttributes(file);
+                if(++entries>16384)throw new InvalidDataException(T("Entradas demais no pacote."));FileAttributes att=File.GetAttributes(file);
                 if((att&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException(T("Entrada redirecionada."));
                 if((att&FileAttributes.Directory)!=0)stack.Push(file);
                 else
                 {
                     // In installed mode, Uninstall.exe in the root is exempt from both the
                     // declared-file check and the byte limit.
-                    bool activeSequenceRuntime=installed&&string.Equals(file,Path.Combine(root,"Uninstall.exe"),StringComparison.OrdinalIgnoreCase);
+                    bool exemptUninstaller=installed&&string.Equals(file,Path.Combine(root,"Uninstall.exe"),StringComparison.OrdinalIgnoreCase);
                     // Counts every file on disk except the exempt one, declared or not, against
                     // the same 200,000,000-byte cap.
-                    if(!activeSequenceRuntime){extraBytes+=new FileInfo(file).Length;if(extraBytes>200000000)throw new InvalidDataException(T("Pacote excedeu limite."));}
-                    if(!string.Equals(file,manifest,StringComparison.OrdinalIgnoreCase)&&!seen.Contains(file)&&!activeSequenceRuntime)throw new InvalidDataException(T("Arquivo não declarado no pacote: ")+PathForUi(file));
+                    if(!exemptUninstaller){extraBytes+=new FileInfo(file).Length;if(extraBytes>200000000)throw new InvalidDataException(T("Pacote excedeu limite."));}
+                    if(!string.Equals(file,manifest,StringComparison.OrdinalIgnoreCase)&&!seen.Contains(file)&&!exemptUninstaller)throw new InvalidDataException(T("Arquivo não declarado no pacote: ")+PathForUi(file));
                 }
             }
         }
