@@ -45,15 +45,15 @@ internal sealed class AcerFanControl : IDisposable {
     // Consent only if the configuration names this exact qualified target
     // together with a valid CPU/GPU mask.
     internal static byte ConsentMask(Dictionary<string,object> config, string target){
-        object owner,data;
+        object mask,configuredTarget;
         // The mask must be exactly 1, 8 or 9, and acer_fan_target must equal target ordinally.
         // Every other case yields 0.
-        if(config==null || !Regex.IsMatch(target??"",@"\Aacer-gaming-fan-modes-v1:[0-9A-Fa-f]{64}\z") || !config.TryGetValue("acer_fan_mask",out owner) || !(owner is int) || ((int)owner!=1 && (int)owner!=8 && (int)owner!=9) || !config.TryGetValue("acer_fan_target",out data) || !(data is string) || (string)data!=target)
+        if(config==null || !Regex.IsMatch(target??"",@"\Aacer-gaming-fan-modes-v1:[0-9A-Fa-f]{64}\z") || !config.TryGetValue("acer_fan_mask",out mask) || !(mask is int) || ((int)mask!=1 && (int)mask!=8 && (int)mask!=9) || !config.TryGetValue("acer_fan_target",out configuredTarget) || !(configuredTarget is string) || (string)configuredTarget!=target)
             return 0;
-        return (byte)(int)owner;
+        return (byte)(int)mask;
     }
     public Dictionary<string,object> Tick(string app, double at){
-        byte requested=0, consent=0; string target=""; string request="STANDARD";
+        byte requested=0, consent=0; string target=""; string requestedMode="STANDARD";
         var status=session.Snapshot();
         // After disposal, or if loading the configuration throws, nothing is requested. The
         // session then works toward release.
@@ -63,12 +63,12 @@ internal sealed class AcerFanControl : IDisposable {
                 object mode;
                 // requested equals the consent mask, so BOOSTER without valid consent requests
                 // nothing.
-                if(config!=null && config.TryGetValue("cpu_fan_mode",out mode) && object.Equals(mode,"BOOSTER")){ request="BOOSTER"; target=Convert.ToString(status["target"]); consent=ConsentMask(config,target); requested=consent;}
+                if(config!=null && config.TryGetValue("cpu_fan_mode",out mode) && object.Equals(mode,"BOOSTER")){ requestedMode="BOOSTER"; target=Convert.ToString(status["target"]); consent=ConsentMask(config,target); requested=consent;}
             }catch{}
         session.Post(requested,consent,target); status=session.Snapshot();
         // A snapshot without owned_mask reports 0.
         int owned=status.ContainsKey("owned_mask")?(int)status["owned_mask"]:0;
-        status["enabled"]=owned!=0; status["requested"]=requested!=0; status["requested_mode"]=request;
+        status["enabled"]=owned!=0; status["requested"]=requested!=0; status["requested_mode"]=requestedMode;
         status["protocol_kind"]="ACER_GAMING_FAN_MODE_PAIR_V1";
         status["consent_mask"]=(int)consent;
         return status;
@@ -168,10 +168,10 @@ internal sealed class AcerFanJournalStore : IAcerFanJournal {
 // live state remain independent.
 internal sealed class AcerFanModePolicy {
     /// <summary>
-    /// CPU is bit 1 and GPU is bit 8, so every mask in this class is 0, 1, 8 or 9. Anything with
+    /// CPU is mask value 1 and GPU is mask value 8, so every mask in this class is 0, 1, 8 or 9. Anything with
     /// other bits set is rejected.
     /// </summary>
-    static readonly byte[] Bits=new byte[]{1,8};
+    static readonly byte[] Bits=new byte[]{AcerModeProtocol.EC_CPU_FAN,AcerModeProtocol.EC_GPU_FAN};
     Dictionary<byte,Domain> owned=new Dictionary<byte,Domain>();
     readonly IAcerFanModeChannel channel; readonly Action<object> save;
     readonly System.Func<System.DateTime> clock;
@@ -208,7 +208,7 @@ internal sealed class AcerFanModePolicy {
         string reason=Text(journal,"reason");
         if(reason!="TAKEOVER_INTENT"&&reason!="COMMAND_CONFIRMED"&&reason!="RESTORE_INTENT"&&reason!="DOMAIN_RELEASED")throw new InvalidOperationException("Invalid Acer journal reason.");
         foreach(byte bit in Bits){
-            string prefix=bit==1?"cpu":"gpu";object original,phase;
+            string prefix=bit==AcerModeProtocol.EC_CPU_FAN?"cpu":"gpu";object original,phase;
             bool currentlyOwned=(ownedMask&bit)!=0; original=journal[prefix+"_original"];phase=journal[prefix+"_phase"];
             if(!currentlyOwned){
                 // An unowned domain must carry a null original and an empty phase, exactly as
@@ -217,7 +217,7 @@ internal sealed class AcerFanModePolicy {
                 continue;
             }
             // A journaled original can only be 1 or 2.
-            if(!(original is int)||((int)original!=1&&(int)original!=2)||!(phase is string))
+            if(!(original is int)||((int)original!=AcerModeProtocol.EC_MODE_NORMAL&&(int)original!=AcerModeProtocol.EC_MODE_TURBO)||!(phase is string))
                 throw new InvalidOperationException("Invalid Acer original/phase type.");
             AcerIntentPhase parsed;string name=(string)phase;
             // Enum.TryParse also accepts numeric strings such as "0". The round-trip ToString
@@ -242,7 +242,7 @@ internal sealed class AcerFanModePolicy {
     void Fresh(AcerModeState state,byte bit){
         var now=Now();
         if(state==null) throw new AcerFanStateUnavailable(bit);
-        var at=bit==1?state.CpuAt:state.GpuAt;
+        var at=bit==AcerModeProtocol.EC_CPU_FAN?state.CpuAt:state.GpuAt;
         // The state is unavailable if it is missing, not UTC, stamped in the future, or older than
         // 4 seconds. A reading taken 5 seconds ago fails.
         if(state.Mode(bit)==null||at.Kind!=DateTimeKind.Utc||at>now||(now-at).TotalSeconds>4) throw new AcerFanStateUnavailable(bit);
@@ -252,7 +252,7 @@ internal sealed class AcerFanModePolicy {
         if(persistenceUncertain)throw new InvalidOperationException("Reload durable Acer journal before any further transition.");
         Identity();byte active=0;foreach(byte key in next.Keys)active|=key;
         var document=new Dictionary<string,object>{{"version",1},{"kind","ACER_GAMING_FAN_MODE_PAIR_V1"},{"scope","ACER_FAN_MODES"},{"target",target},{"host",host},{"boot_id",boot},{"active",active!=0},{"owned_mask",(int)active},{"reason",reason},{"operation_mask",(int)operation}};
-        foreach(byte bit in Bits){string prefix=bit==1?"cpu":"gpu";Domain domain;bool has=next.TryGetValue(bit,out domain);document.Add(prefix+"_original",has?(object)(int)domain.Original:null);document.Add(prefix+"_phase",has?domain.Phase.ToString():"");}
+        foreach(byte bit in Bits){string prefix=bit==AcerModeProtocol.EC_CPU_FAN?"cpu":"gpu";Domain domain;bool has=next.TryGetValue(bit,out domain);document.Add(prefix+"_original",has?(object)(int)domain.Original:null);document.Add(prefix+"_phase",has?domain.Phase.ToString():"");}
         // The in-memory ownership is replaced only after the save succeeds. If the save fails,
         // both domains are blocked and every later Commit is refused, because the file may or may
         // not hold the new document.
@@ -270,15 +270,15 @@ internal sealed class AcerFanModePolicy {
             // A domain reading 3 is blocked instead of taken. A domain already at 2, the Turbo
             // value written below, is left unowned and unjournaled.
             if(original==3){blocked|=bit;return;}
-            if(original==2)return;
+            if(original==AcerModeProtocol.EC_MODE_TURBO)return;
             bool intent=false;
             // The first delegate records the takeover intent durably. The intent flag rejects a
             // second call and, checked after the call returns, proves the delegate ran.
-            channel.SetModesChecked(state,bit,bit==1?(byte?)2:null,bit==8?(byte?)2:null,
+            channel.SetModesChecked(state,bit,bit==AcerModeProtocol.EC_CPU_FAN?(byte?)AcerModeProtocol.EC_MODE_TURBO:null,bit==AcerModeProtocol.EC_GPU_FAN?(byte?)AcerModeProtocol.EC_MODE_TURBO:null,
                 delegate{ if(intent)throw new InvalidOperationException("Repeated Acer takeover intent."); Admission(admit);var next=Copy();next.Add(bit,new Domain{Original=original,Phase=AcerIntentPhase.TakeoverPending});Commit(next,"TAKEOVER_INTENT",bit);intent=true;},
                 delegate{Admission(admit);});
             if(!intent)throw new InvalidOperationException("Acer transport omitted durable takeover intent.");
-            var observed=channel.ReadModes(); Fresh(observed,bit); if(observed.Mode(bit)!=2)throw new InvalidOperationException("Acer Turbo readback not confirmed.");
+            var observed=channel.ReadModes(); Fresh(observed,bit); if(observed.Mode(bit)!=AcerModeProtocol.EC_MODE_TURBO)throw new InvalidOperationException("Acer Turbo readback not confirmed.");
             // Phase moves to Applied only after a fresh readback shows Turbo.
             var confirmed=Copy();confirmed[bit].Phase=AcerIntentPhase.Applied;Commit(confirmed,"COMMAND_CONFIRMED",bit);Error="";
         }catch(Exception e){Fail(bit,e);}
@@ -286,8 +286,8 @@ internal sealed class AcerFanModePolicy {
     AcerModeState OriginalState(System.DateTime now){
         // The CPU original is placed at shift 8 and the GPU original at shift 14. CPU 1 with GPU 2
         // gives 256 | 32768 = 33024.
-        ulong cpu=owned.ContainsKey(1)?(ulong)owned[1].Original<<8:0;
-        ulong gpu=owned.ContainsKey(8)?(ulong)owned[8].Original<<14:0;
+        ulong cpu=owned.ContainsKey(AcerModeProtocol.EC_CPU_FAN)?(ulong)owned[AcerModeProtocol.EC_CPU_FAN].Original<<8:0;
+        ulong gpu=owned.ContainsKey(AcerModeProtocol.EC_GPU_FAN)?(ulong)owned[AcerModeProtocol.EC_GPU_FAN].Original<<14:0;
         return new AcerModeState(cpu,now,gpu,now);
     }
     void Release(byte bit,Action admit){
@@ -302,7 +302,7 @@ internal sealed class AcerFanModePolicy {
             if((plan.OriginalConfirmedMask&bit)!=0){Drop(bit);return;}
             if((plan.RestoreMask&bit)==0)throw new InvalidOperationException("Acer restoration has no qualified action.");
             bool intent=false;byte original=domain.Original;
-            channel.SetModesChecked(current,bit,bit==1?(byte?)original:null,bit==8?(byte?)original:null,
+            channel.SetModesChecked(current,bit,bit==AcerModeProtocol.EC_CPU_FAN?(byte?)original:null,bit==AcerModeProtocol.EC_GPU_FAN?(byte?)original:null,
                 delegate{ if(intent)throw new InvalidOperationException("Repeated Acer restore intent."); Admission(admit);var next=Copy();next[bit].Phase=AcerIntentPhase.RestorePending;Commit(next,"RESTORE_INTENT",bit);intent=true;},
                 delegate{Admission(admit);});
             if(!intent)throw new InvalidOperationException("Acer transport omitted durable restore intent.");
@@ -327,7 +327,7 @@ internal sealed class AcerFanModePolicy {
         foreach(byte bit in Bits) if((effective&bit)!=0&&!persistenceUncertain){
             // An owned domain found off Turbo counts as changed elsewhere. It is blocked and
             // dropped without restoring its original.
-            if(owned.ContainsKey(bit))try{Identity();var current=channel.ReadModes();Fresh(current,bit);if(current.Mode(bit)!=2){blocked|=bit;Drop(bit);}}catch(Exception e){Fail(bit,e);}
+            if(owned.ContainsKey(bit))try{Identity();var current=channel.ReadModes();Fresh(current,bit);if(current.Mode(bit)!=AcerModeProtocol.EC_MODE_TURBO){blocked|=bit;Drop(bit);}}catch(Exception e){Fail(bit,e);}
             else Take(bit,admitTakeover);
         }
         // Blocks and errors clear only once nothing is requested and nothing is owned.

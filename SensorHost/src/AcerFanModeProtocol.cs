@@ -25,7 +25,7 @@ internal sealed class AcerModeState
     /// Only normal (1) and turbo (2) count as eligible; mode 3 or an undecodable reading leaves
     /// that fan out of the mask.
     /// </summary>
-    public byte EligibleMask { get { return (byte)((Cpu == (byte)1 || Cpu == (byte)2 ? AcerModeProtocol.EC_CPU_FAN : (byte)0) | (Gpu == (byte)1 || Gpu == (byte)2 ? AcerModeProtocol.EC_GPU_FAN : (byte)0)); } }
+    public byte EligibleMask { get { return (byte)((Cpu == AcerModeProtocol.EC_MODE_NORMAL || Cpu == AcerModeProtocol.EC_MODE_TURBO ? AcerModeProtocol.EC_CPU_FAN : (byte)0) | (Gpu == AcerModeProtocol.EC_MODE_NORMAL || Gpu == AcerModeProtocol.EC_MODE_TURBO ? AcerModeProtocol.EC_GPU_FAN : (byte)0)); } }
     public DateTime OldestObservation(byte mask)
     {
         AcerModeProtocol.Mask(mask);
@@ -62,7 +62,7 @@ internal static class AcerModeProtocol
         if (((mask & EC_CPU_FAN) != 0 && cpu != EC_MODE_NORMAL && cpu != EC_MODE_TURBO) || ((mask & EC_GPU_FAN) != 0 && gpu != EC_MODE_NORMAL && gpu != EC_MODE_TURBO)) throw new InvalidOperationException("Mode-only control cannot replace an unknown/custom fan target.");
         // The low byte carries the mask, the CPU mode goes to bit 16 and the GPU mode to bit 22:
         // mask 9 with CPU 2 and GPU 1 gives 0x420009.
-        return (uint)mask | (((mask & EC_CPU_FAN) == 0) ? 0UL : ((ulong)cpu.Value << EC_CPU_MODE_SHIFT)) | (((mask & EC_GPU_FAN) == 0) ? 0UL : ((ulong)gpu.Value << EC_GPU_MODE_SHIFT));
+        return mask | (((mask & EC_CPU_FAN) == 0) ? 0UL : ((ulong)cpu.Value << EC_CPU_MODE_SHIFT)) | (((mask & EC_GPU_FAN) == 0) ? 0UL : ((ulong)gpu.Value << EC_GPU_MODE_SHIFT));
     }
     public static void ValidatePacket(ulong packet)
     {

@@ -92,11 +92,11 @@ internal sealed class AcerFanSession : IDisposable
             {
                 string loadedBoot = bootLoader();
                 if (string.IsNullOrWhiteSpace(loadedBoot) || loadedBoot.Length > 128) throw new InvalidOperationException("Acer boot identity unavailable.");
-                var expected = factory();
-                if (expected == null) throw new InvalidOperationException("Acer factory returned no channel.");
+                var channel = factory();
+                if (channel == null) throw new InvalidOperationException("Acer factory returned no channel.");
                 // The boot identity is kept only when the channel also opened.
                 boot = loadedBoot;
-                return expected;
+                return channel;
             }
             catch (FanProviderNotReady failure)
             {

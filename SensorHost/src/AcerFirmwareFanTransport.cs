@@ -90,16 +90,16 @@ internal sealed class AcerFirmwareFanTransport : IAcerFanModeChannel, IDisposabl
         return Unsigned(endpoint.Read(domain), true);
     }
     public AcerModeState ReadModes() {
-        ulong cpu = Read(1);
+        ulong cpu = Read(AcerModeProtocol.EC_CPU_FAN);
         // Each timestamp is taken right after its own read, so each fan's reading is aged
         // separately.
         DateTime cpuAt = DateTime.UtcNow;
-        ulong gpu = Read(8);
+        ulong gpu = Read(AcerModeProtocol.EC_GPU_FAN);
         DateTime gpuAt = DateTime.UtcNow;
         return new AcerModeState(cpu, cpuAt, gpu, gpuAt);
     }
     private void Expected(AcerModeState expected, byte mask) {
-        foreach (byte domain in new byte[] { 1, 8 }) {
+        foreach (byte domain in new byte[] { AcerModeProtocol.EC_CPU_FAN, AcerModeProtocol.EC_GPU_FAN }) {
             if ((mask & domain) == 0) continue;
             byte? mode = AcerModeProtocol.Decode(domain, Read(domain));
             // An undecodable reading and a reading that differs from the expected mode throw
@@ -114,16 +114,16 @@ internal sealed class AcerFirmwareFanTransport : IAcerFanModeChannel, IDisposabl
         // The packet is encoded before any gate or read, so an invalid mask or mode throws with
         // nothing written.
         ulong packet = AcerModeProtocol.Encode(mask, cpu, gpu);
-        foreach (byte domain in new byte[] { 1, 8 }) {
+        foreach (byte domain in new byte[] { AcerModeProtocol.EC_CPU_FAN, AcerModeProtocol.EC_GPU_FAN }) {
             if ((mask & domain) == 0) continue;
             byte? original = expected.Mode(domain);
             // Only originals of mode 1 or 2 may be overwritten. These are the only originals
             // AcerRestorationPlan accepts for restoring.
-            if (original != 1 && original != 2) throw new InvalidOperationException("A mode-only write requires a known AUTO/TURBO original for each selected fan.");
+            if (original != AcerModeProtocol.EC_MODE_NORMAL && original != AcerModeProtocol.EC_MODE_TURBO) throw new InvalidOperationException("A mode-only write requires a known AUTO/TURBO original for each selected fan.");
         }
         admitWrite();
         // The callback runs after gmInput is set and just before the firmware call. It verifies
-        // both modes, persists the intent, then verifies again. A change made by another party
+        // the selected fans' modes, persists the intent, then verifies again. A change made by another party
         // while the intent was being saved therefore still stops the write. If any step throws,
         // the firmware is never called.
         ulong response = Unsigned(endpoint.Write(packet, () => {
@@ -137,13 +137,13 @@ internal sealed class AcerFirmwareFanTransport : IAcerFanModeChannel, IDisposabl
         // Only the low byte signals failure. A response of 0x100 passes, while 0x01 or 0x1FF
         // throws.
         if ((response & 0xFFul) != 0ul) throw new InvalidOperationException("Acer firmware fan write returned failure.");
-        foreach (byte domain in new byte[] { 1, 8 }) {
+        foreach (byte domain in new byte[] { AcerModeProtocol.EC_CPU_FAN, AcerModeProtocol.EC_GPU_FAN }) {
             if ((mask & domain) == 0) continue;
             byte? mode = AcerModeProtocol.Decode(domain, Read(domain));
             if (!mode.HasValue) throw new AcerFanStateUnavailable(domain);
             // Each selected fan must read back the mode requested for it. A null request for a
             // selected fan can never match a decoded mode.
-            if (mode != (domain == 1 ? cpu : gpu)) throw new InvalidOperationException("Acer manufacturer fan mode not confirmed by getter.");
+            if (mode != (domain == AcerModeProtocol.EC_CPU_FAN ? cpu : gpu)) throw new InvalidOperationException("Acer manufacturer fan mode not confirmed by getter.");
         }
     }
     public void Dispose() {
@@ -269,18 +269,18 @@ internal sealed class AcerRestorationPlan
     /// an empty plan.
     /// </summary>
     public static AcerRestorationPlan Compute(AcerModeState original, AcerModeState current, byte ownedMask, AcerIntentPhase cpuPhase, AcerIntentPhase gpuPhase, DateTime nowUtc) {
-        if ((ownedMask & ~(1 | 8)) != 0 || original == null || current == null || nowUtc.Kind != DateTimeKind.Utc)
+        if ((ownedMask & ~(AcerModeProtocol.EC_CPU_FAN | AcerModeProtocol.EC_GPU_FAN)) != 0 || original == null || current == null || nowUtc.Kind != DateTimeKind.Utc)
             throw new InvalidOperationException("Invalid Acer restoration identity/state/clock.");
         AcerRestorationPlan plan = new AcerRestorationPlan();
-        foreach (byte domain in new byte[] { 1, 8 }) {
+        foreach (byte domain in new byte[] { AcerModeProtocol.EC_CPU_FAN, AcerModeProtocol.EC_GPU_FAN }) {
             if ((ownedMask & domain) == 0) continue;
             byte? originalMode = original.Mode(domain);
             byte? currentMode = current.Mode(domain);
-            AcerIntentPhase phase = domain == 1 ? cpuPhase : gpuPhase;
-            if ((originalMode != 1 && originalMode != 2) ||
+            AcerIntentPhase phase = domain == AcerModeProtocol.EC_CPU_FAN ? cpuPhase : gpuPhase;
+            if ((originalMode != AcerModeProtocol.EC_MODE_NORMAL && originalMode != AcerModeProtocol.EC_MODE_TURBO) ||
                 (phase != AcerIntentPhase.TakeoverPending && phase != AcerIntentPhase.Applied && phase != AcerIntentPhase.RestorePending))
                 throw new InvalidOperationException("Original or journal intent is not mode-only restorable.");
-            DateTime readAt = domain == 1 ? current.CpuAt : current.GpuAt;
+            DateTime readAt = domain == AcerModeProtocol.EC_CPU_FAN ? current.CpuAt : current.GpuAt;
             // A reading with no mode, a non-UTC time, a time after nowUtc or an age over 4 seconds
             // is unresolved and never restored. For example, a read 5 seconds before nowUtc is
             // unresolved, while one 3 seconds before is used.
@@ -292,9 +292,9 @@ internal sealed class AcerRestorationPlan
                 plan.OriginalConfirmedMask |= domain;
                 // With phase Applied, a current mode equal to the original but not 2 is flagged
                 // both confirmed and external.
-                if (phase == AcerIntentPhase.Applied && currentMode != 2) plan.ExternalMask |= domain;
+                if (phase == AcerIntentPhase.Applied && currentMode != AcerModeProtocol.EC_MODE_TURBO) plan.ExternalMask |= domain;
             }
-            else if (currentMode == 2) plan.RestoreMask |= domain;
+            else if (currentMode == AcerModeProtocol.EC_MODE_TURBO) plan.RestoreMask |= domain;
             else plan.ExternalMask |= domain;
         }
         return plan;
@@ -318,7 +318,7 @@ internal class CpuFanBridge : ICpuFanChannel, IFanChannelIdentity, IDisposable
 {
     public const string Pin = "6EBC194316536BA61AF5BE24508AD9FCBB2ECC685E716C12E787C79530F66BF0";
     public const string Target = "/lpc/nct6791d/0/control/1";
-    private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     private object chip;
     private Type chipType;
     private Type mutexType;
@@ -330,11 +330,11 @@ internal class CpuFanBridge : ICpuFanChannel, IFanChannelIdentity, IDisposable
     public string TargetId { get; private set; }
     public CpuFanBridge(LibreHardwareMonitor.Hardware.Computer computer) : this(FanDeviceDiscovery.Find(computer)) { }
     public CpuFanBridge(FanDevice device) : this(device, false) { }
-    internal CpuFanBridge(FanDevice device, bool header) : this(device, header, (NativeFanRecoveryGrant)null) { }
+    internal CpuFanBridge(FanDevice device, bool header) : this(device, header, null) { }
     internal CpuFanBridge(FanDevice device, bool header, NativeFanRecoveryGrant recovery) {
         if (header && !FanHeaderRecognition.CanOpen(device, recovery)) throw new InvalidOperationException("Papel do conector de ventoinha não qualificado.");
         FanChannelEvidence evidence = device.Evidence;
-        if (!FanRecognition.RegisterFamilies.Contains(evidence.Chip)) throw new InvalidOperationException("Backend Nuvoton divergente.");
+        if (!FanRecognition.NuvotonFamilies.Contains(evidence.Chip)) throw new InvalidOperationException("Backend Nuvoton divergente.");
         string boardKey = evidence.BoardKey;
         index = evidence.ControlIndex;
         fan = device.Fan;
@@ -366,7 +366,7 @@ internal class CpuFanBridge : ICpuFanChannel, IFanChannelIdentity, IDisposable
         }
     }
     private Array ArrayField(string name) {
-        FieldInfo field = chipType.GetField(name, Fields);
+        FieldInfo field = chipType.GetField(name, Flags);
         if (field == null) throw new InvalidOperationException("Layout do controlador indisponível.");
         return (Array)field.GetValue(chip);
     }
@@ -374,13 +374,13 @@ internal class CpuFanBridge : ICpuFanChannel, IFanChannelIdentity, IDisposable
         if (disposed) throw new ObjectDisposedException("CpuFanBridge");
         // The ISA bus is held only for the action and is always released, even if the action
         // throws.
-        if (!(bool)mutexType.GetMethod("WaitIsaBus", Fields).Invoke(null, new object[] { 100 })) throw new IOException("Controlador do cooler ocupado.");
+        if (!(bool)mutexType.GetMethod("WaitIsaBus", Flags).Invoke(null, new object[] { 100 })) throw new IOException("Controlador do cooler ocupado.");
         try { return action(); }
-        finally { mutexType.GetMethod("ReleaseIsaBus", Fields).Invoke(null, null); }
+        finally { mutexType.GetMethod("ReleaseIsaBus", Flags).Invoke(null, null); }
     }
     public FanRegisters Read() {
         return WithBus(() => {
-            MethodInfo readByte = chipType.GetMethod("ReadByte", Fields);
+            MethodInfo readByte = chipType.GetMethod("ReadByte", Flags);
             byte mode = (byte)readByte.Invoke(chip, new object[] { ArrayField("FAN_CONTROL_MODE_REG").GetValue(index) });
             byte command = (byte)readByte.Invoke(chip, new object[] { ArrayField("FAN_PWM_COMMAND_REG").GetValue(index) });
             float? value = fan.Value;

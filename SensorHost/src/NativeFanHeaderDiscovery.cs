@@ -166,16 +166,16 @@ sealed class DeferredNativeFanChannel : ICpuFanChannel, IFanNativeState, IFanCha
 	public void Restore(FanRegisters original) { Required().Restore(original); }
 	public void Forget() { Bound(); if (inner != null) inner.Forget(); }
 	public byte Canonical(byte command) { Bound(); IFanNativeState s = inner as IFanNativeState; return s == null ? command : s.Canonical(command); }
-	public object SerializeOriginal(FanRegisters original) { ICpuFanChannel c = Required(); IFanNativeState s = c as IFanNativeState; return s == null ? null : s.SerializeOriginal(original); }
+	public object SerializeOriginal(FanRegisters original) { IFanNativeState s = Required() as IFanNativeState; return s == null ? null : s.SerializeOriginal(original); }
 	/// <summary>
 	/// A payload is rejected when no native state handler exists to interpret it.
 	/// </summary>
-	public FanRegisters DeserializeOriginal(FanRegisters original, object data) { ICpuFanChannel c = Required(); IFanNativeState s = c as IFanNativeState; if (s != null) return s.DeserializeOriginal(original, data); if (data != null) throw new IOException("Unexpected native fan original payload."); return original; }
+	public FanRegisters DeserializeOriginal(FanRegisters original, object data) { IFanNativeState s = Required() as IFanNativeState; if (s != null) return s.DeserializeOriginal(original, data); if (data != null) throw new IOException("Unexpected native fan original payload."); return original; }
 	/// <summary>
 	/// Without native state, ownership means mode 0 and a command equal to the applied or previous
 	/// value.
 	/// </summary>
-	public bool Owns(FanRegisters original, FanRegisters current, byte applied, byte previous, string phase) { ICpuFanChannel c = Required(); IFanNativeState s = c as IFanNativeState; return s == null ? current.Mode == 0 && (current.Command == applied || current.Command == previous) : s.Owns(original, current, applied, previous, phase); }
+	public bool Owns(FanRegisters original, FanRegisters current, byte applied, byte previous, string phase) { IFanNativeState s = Required() as IFanNativeState; return s == null ? current.Mode == 0 && (current.Command == applied || current.Command == previous) : s.Owns(original, current, applied, previous, phase); }
 	public void Dispose()
 	{
 		// A second Dispose returns at once from any thread. disposed is set before the inner
@@ -229,7 +229,7 @@ static class AcerFanModeProtocol
 	/// <summary>
 	/// Example: CPU 1, GPU 2 gives 0x9 | 0x10000 | 0x800000 = 0x810009.
 	/// </summary>
-	public static ulong EncodeModeOnlyRestore(AcerFanModes original) { if (!original.ModeOnlyRestorable) throw new InvalidOperationException("Custom fan state needs more than mode-only restoration."); return QueryBitmap | ((ulong)original.Cpu << 16) | ((ulong)original.Gpu << 22); }
+	public static ulong EncodeModeOnlyRestore(AcerFanModes original) { if (!original.ModeOnlyRestorable) throw new InvalidOperationException("Custom fan state needs more than mode-only restoration."); return QueryBitmap | ((ulong)original.Cpu << AcerModeProtocol.EC_CPU_MODE_SHIFT) | ((ulong)original.Gpu << AcerModeProtocol.EC_GPU_MODE_SHIFT); }
 	/// <summary>
 	/// Equals 0x820009, the EncodeModeOnlyRestore layout with 2 in both mode fields.
 	/// </summary>
