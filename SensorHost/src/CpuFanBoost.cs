@@ -49,9 +49,9 @@ internal class CpuFanBoost {
         applied = journal.ContainsKey("applied_command") ? ByteValue(journal,"applied_command") : (byte)0xFF;
         previous = journal.ContainsKey("previous_command") ? ByteValue(journal,"previous_command") : (byte)0xFF;
         if(c is IFanNativeState){
-            object version, what, reason;
-            if(!journal.TryGetValue("version", out version) || !Equals(version,2) || !journal.TryGetValue("reason",out reason) || !(reason is string) || !journal.TryGetValue("native_phase", out what) || !(what is string) || !new[]{"TAKEOVER_PENDING","COMMAND_PENDING","APPLIED","RESTORE_PENDING"}.Contains((string)what)) throw new InvalidDataException("Fase nativa do diário inválida.");
-            nativePhase = (string)what;
+            object version, phase, reason;
+            if(!journal.TryGetValue("version", out version) || !Equals(version,2) || !journal.TryGetValue("reason",out reason) || !(reason is string) || !journal.TryGetValue("native_phase", out phase) || !(phase is string) || !new[]{"TAKEOVER_PENDING","COMMAND_PENDING","APPLIED","RESTORE_PENDING"}.Contains((string)phase)) throw new InvalidDataException("Fase nativa do diário inválida.");
+            nativePhase = (string)phase;
             // Each phase must carry the reason Persist writes with it; the error path also pairs
             // either pending phase with ERROR_MAXIMUM_BEFORE_WRITE.
             string expected = nativePhase == "APPLIED" ? "COMMAND_APPLIED" : nativePhase == "RESTORE_PENDING" ? "RESTORE_BEFORE_WRITE" : nativePhase == "TAKEOVER_PENDING" ? "TAKEOVER_BEFORE_WRITE" : "COMMAND_BEFORE_WRITE";

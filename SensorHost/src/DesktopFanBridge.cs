@@ -58,7 +58,7 @@ internal class DesktopFanBridge : ICpuFanChannel, IFanChannelIdentity, IFanNativ
         return WithBus(delegate {
             // NaN, infinite, negative or implausibly large (over 1,000,000) readings become null
             // instead of a speed.
-            var s=engine.Sample();double? rpm=fan.Value==null?(double?)null:(double)fan.Value.Value;if(rpm==null||double.IsNaN(rpm.Value)||double.IsInfinity(rpm.Value)||rpm<0||rpm>1000000)rpm=null;
+            var s=engine.Sample();double? rpm=fan.Value==null?(double?)null:fan.Value.Value;if(rpm==null||double.IsNaN(rpm.Value)||double.IsInfinity(rpm.Value)||rpm<0||rpm>1000000)rpm=null;
             return new FanRegisters{Mode=engine.Layout.Mode(s),Command=s.Command,Rpm=rpm,Native=s};
         });
     }
@@ -237,7 +237,7 @@ internal class ExclusiveCpuFanChannel : ICpuFanChannel, IFanChannelIdentity, IDi
             channel=opener();var id=channel as IFanChannelIdentity;if(id==null||String.IsNullOrEmpty(id.TargetId)||id.TargetId.Length>512)throw new InvalidOperationException("CPU fan channel identity unqualified.");
             // The native-state wrapper keeps IFanNativeState visible through the exclusive
             // channel.
-            return (channel is IFanNativeState)?(ICpuFanChannel)new NativeChannel(channel,mutex):new ExclusiveCpuFanChannel(channel,mutex);
+            return (channel is IFanNativeState)?new NativeChannel(channel,mutex):new ExclusiveCpuFanChannel(channel,mutex);
         }catch{try{var d=channel as IDisposable;if(d!=null)d.Dispose();}finally{if(owned)mutex.ReleaseMutex();mutex.Dispose();}throw;}
     }
     protected void Check(){if(Thread.CurrentThread.ManagedThreadId!=owner)throw new InvalidOperationException("CPU fan channel accessed outside owner.");if(disposed)throw new ObjectDisposedException("ExclusiveCpuFanChannel");}

@@ -88,8 +88,8 @@ internal sealed class FanBackendSelector : System.IDisposable
                 ReturnImmediately = true,
                 Rewindable = false,
                 EnsureLocatable = true }))
-        using (var rowsMo = search.Get())
-        foreach (System.Management.ManagementObject row in rowsMo)
+        using (var results = search.Get())
+        foreach (System.Management.ManagementObject row in results)
         using (row) {
             // A second row makes rows 2, so the check below rejects any result that is not exactly
             // one row.

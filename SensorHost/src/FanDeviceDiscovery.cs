@@ -135,13 +135,13 @@ internal static class FanDeviceDiscovery {
             throw new InvalidOperationException(
                 "Identidade da placa incompleta.");
         // This flag is passed on as the legacy argument.
-        var target=manufacturer=="ASUSTeK COMPUTER INC."&&product=="B85M-G";
+        var legacy=manufacturer=="ASUSTeK COMPUTER INC."&&product=="B85M-G";
         // The key joins GUID, manufacturer, product, version and serial with newlines, so changing
         // their order, separator or GUID format changes every board key.
-        var key2=Digest(machine.ToString("D")+"\n"+manufacturer+"\n"+
+        var boardKey=Digest(machine.ToString("D")+"\n"+manufacturer+"\n"+
             product+"\n"+version+"\n"+serial);
-        return CollectHardware(computer.Hardware.SelectMany(Flatten),key2,
-            target,sample,headers);
+        return CollectHardware(computer.Hardware.SelectMany(Flatten),boardKey,
+            legacy,sample,headers);
     }
     /// <summary>
     /// The field must be exactly List&lt;Sensor&gt; with at most 256 items, each of the exact
@@ -203,19 +203,19 @@ internal static class FanDeviceDiscovery {
             if (field==null) continue;
             var native=field.GetValue(controller);
             if (native==null) continue;
-            var it77=native.GetType().FullName==
+            var ite=native.GetType().FullName==
                 "LibreHardwareMonitor.Hardware.Motherboard.Lpc.IT87XX";
             var desktop=native.GetType().FullName==
                 "LibreHardwareMonitor.Hardware.Motherboard.Lpc.W836XX"||
                 native.GetType().FullName==
                 "LibreHardwareMonitor.Hardware.Motherboard.Lpc.F718XX";
-            if (!it77&&!desktop&&native.GetType().FullName!=
+            if (!ite&&!desktop&&native.GetType().FullName!=
                 "LibreHardwareMonitor.Hardware.Motherboard.Lpc.Nct677X")
                 continue;
             var chip=Convert.ToString(native.GetType().GetProperty("Chip")
                 .GetValue(native,null));
             if (!FanRecognition.Supported(chip)) continue;
-            if (!it77&&!desktop)
+            if (!ite&&!desktop)
             {
                 var vendor=(bool)native.GetType().GetField("_isNuvotonVendor",
                     Flags).GetValue(native);
@@ -267,7 +267,7 @@ internal static class FanDeviceDiscovery {
                     // still propagate.
                     try
                     {
-                        if (it77) IteFanSupport.Validate(native,chip,
+                        if (ite) IteFanSupport.Validate(native,chip,
                             c.Index);
                         if (desktop) DesktopFanSupport.Validate(
                             native,chip,c.Index);
@@ -402,7 +402,7 @@ internal static class FanHeaderRoles {
         result[3]=hardwareIndex;
         method.Invoke(null,result);
         Func<object,string,object> get=IteFanSupport.Value;
-        Func<object,int> index=x=>(int)(object)get(x,"Index");
+        Func<object,int> index=x=>(int)get(x,"Index");
         var controls=((IEnumerable)result[7]).Cast<object>().Select(
             x=>new FanHeaderPair{
                 ControlName=(string)get(x,"Name"),ControlIndex=index(x)});

@@ -20,7 +20,7 @@ internal class FanChannelEvidence {
 }
 
 internal class FanRecognition {
-    public static readonly string[] RegisterFamilies = new[] {
+    public static readonly string[] NuvotonFamilies = new[] {
         "NCT610XD", "NCT6771F", "NCT6776F", "NCT6779D", "NCT6791D",
         "NCT6792D", "NCT6792DA", "NCT6793D", "NCT6795D", "NCT6796D",
         "NCT6796DR", "NCT6796DS", "NCT6797D", "NCT6798D", "NCT6799D",
@@ -40,7 +40,7 @@ internal class FanRecognition {
     public static readonly string[] FintekFamilies = new[] { "F71882", "F71889AD" };
 
     public static bool Supported(string c) {
-        return RegisterFamilies.Contains(c) || IteFamilies.Contains(c) ||
+        return NuvotonFamilies.Contains(c) || IteFamilies.Contains(c) ||
                WinbondFamilies.Contains(c) || FintekFamilies.Contains(c);
     }
 
@@ -117,12 +117,12 @@ internal static class FanRecoveryInventory {
                 throw new InvalidDataException("Fan journal directory link refused.");
         try {
             if ((File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Fan journal file link refused.");
-            using (var scope = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-                if (scope.Length == 0 || scope.Length > maximum) throw new InvalidDataException("Journal size invalid.");
-                byte[] b = new byte[(int)scope.Length];
+            using (var stream = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+                if (stream.Length == 0 || stream.Length > maximum) throw new InvalidDataException("Journal size invalid.");
+                byte[] b = new byte[(int)stream.Length];
                 int used = 0;
                 while (used < b.Length) {
-                    int n = scope.Read(b, used, b.Length - used);
+                    int n = stream.Read(b, used, b.Length - used);
                     if (n == 0) throw new EndOfStreamException();
                     used += n;
                 }
@@ -164,10 +164,9 @@ internal static class FanRecoveryInventory {
                 if (NativeFanGroupPolicy.ValidateEnvelope(d, host)) pending.Add(FanBackendScope.Desktop);
                 continue;
             }
-            object active; bool b;
+            object active;
             if (!d.TryGetValue("active", out active) || !(active is bool)) throw new InvalidDataException("Fan journal activity is unknown.");
-            b = (bool)active;
-            if (!b) continue;
+            if (!(bool)active) continue;
             if (name == Names[0]) {
                 if (Text(d, "target").Length > 512 ||
                     Text(d, "library") != "6EBC194316536BA61AF5BE24508AD9FCBB2ECC685E716C12E787C79530F66BF0") throw new InvalidDataException("CPU recovery identity unqualified.");

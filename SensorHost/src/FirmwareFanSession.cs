@@ -77,14 +77,14 @@ sealed class FastThermalChannel : IDisposable {
       MonitorPaths.AssertNoReparse(path);
       // A missing file or one over 16 KiB counts as not requested. Any exception below does too.
       if (!File.Exists(path) || new FileInfo(path).Length > 16384) return false;
-      var config = MonitorPaths.Read(path); object oldLimit, critical, autoCpu, authorized;
-      if (!config.TryGetValue("cpu_control_low_c", out oldLimit) ||
+      var config = MonitorPaths.Read(path); object lowLimit, critical, autoCpu, authorized;
+      if (!config.TryGetValue("cpu_control_low_c", out lowLimit) ||
           !config.TryGetValue("temperature_critical_c", out critical) ||
-          oldLimit is bool || critical is bool ||
+          lowLimit is bool || critical is bool ||
           !config.TryGetValue("automatic_cpu_control", out autoCpu) || !Equals(autoCpu, true) ||
           !config.TryGetValue("processor_performance_control_authorized", out authorized) ||
           !Equals(authorized, true)) return false;
-      double limit = Convert.ToDouble(oldLimit), max = Convert.ToDouble(critical);
+      double limit = Convert.ToDouble(lowLimit), max = Convert.ToDouble(critical);
       // Example: critical 100 gives a bound of 75.011, so the low limit must be above that and at
       // most 100. A limit of 75 is rejected.
       return !double.IsNaN(limit) && !double.IsInfinity(limit) && !double.IsNaN(max) && !double.IsInfinity(max) && max >= 50 && max <= 125 && limit > Math.Round(max * 0.75, 2) + 0.011 && limit <= max;

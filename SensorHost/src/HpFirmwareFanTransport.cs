@@ -192,10 +192,10 @@ internal sealed class SystemHpFanEndpoint : IHpFanEndpoint, IDisposable {
     /// object yields an empty dictionary, which then fails the input count check.
     /// </summary>
     private static Dictionary<string, HpField> Fields(ManagementBaseObject obj) {
-        var input = new Dictionary<string, HpField>(StringComparer.OrdinalIgnoreCase);
-        if (obj != null) foreach (PropertyData p in obj.Properties) input.Add(p.Name,
+        var fields = new Dictionary<string, HpField>(StringComparer.OrdinalIgnoreCase);
+        if (obj != null) foreach (PropertyData p in obj.Properties) fields.Add(p.Name,
             new HpField(p.Type, p.IsArray, p.Type == CimType.Object ? Embedded(p) : null));
-        return input;
+        return fields;
     }
     private static Dictionary<string, HpField> ClassFields(ManagementScope scope, string name) {
         HpFirmwareFanTransport.LocalClass(name);

@@ -44,9 +44,9 @@ internal static class IntelThermal {
             var sensors=new List<Dictionary<string,object>>(); int count=Math.Min(8,cpu.CpuId.Length); uint pkgTarget=0; bool pkgTargetOk=false;
             // Each core reads its pair through its first thread's affinity. Core 0's target value
             // is kept for the package entry.
-            for(int i=0;i<count;i++){uint t=0,s=0,x;bool to=msr.ReadMsr(0x1A2,out t,out x,cpu.CpuId[i][0].Affinity),so=msr.ReadMsr(0x19C,out s,out x,cpu.CpuId[i][0].Affinity);if(i==0){pkgTarget=t;pkgTargetOk=to;}sensors.Add(Decode(t,s,to,so,"CPU Core #"+(i+1),false,Epoch()));}
+            for(int i=0;i<count;i++){uint t=0,s=0,x;bool targetOk=msr.ReadMsr(0x1A2,out t,out x,cpu.CpuId[i][0].Affinity),statusOk=msr.ReadMsr(0x19C,out s,out x,cpu.CpuId[i][0].Affinity);if(i==0){pkgTarget=t;pkgTargetOk=targetOk;}sensors.Add(Decode(t,s,targetOk,statusOk,"CPU Core #"+(i+1),false,Epoch()));}
             // The package entry reads only its status and reuses core 0's target value.
-            uint ps=0,px; bool pso=msr.ReadMsr(0x1B1,out ps,out px,cpu.CpuId[0][0].Affinity); sensors.Add(Decode(pkgTarget,ps,pkgTargetOk,pso,"CPU Package",true,Epoch()));
+            uint pkgStatus=0,px; bool pkgStatusOk=msr.ReadMsr(0x1B1,out pkgStatus,out px,cpu.CpuId[0][0].Affinity); sensors.Add(Decode(pkgTarget,pkgStatus,pkgTargetOk,pkgStatusOk,"CPU Package",true,Epoch()));
             // The status is READ only if every entry, package included, has a temperature; PARTIAL
             // if some do; UNAVAILABLE if none do.
             bool supported=true,any=false; foreach(var s in sensors){bool ok=s["temperature_c"]!=null;supported&=ok;any|=ok;}

@@ -202,7 +202,7 @@ internal class IteFanLayout
     /// to 181, so 181 is returned. Manual writes command &gt;&gt; 1, which for 181 is 90 and
     /// decodes back to 181.
     /// </summary>
-    public byte Canonical(byte command) { if (Extended) return command; int control = (byte)(command >> 1); while (Decode((byte)control) < command) control++; return Decode((byte)control); }
+    public byte Canonical(byte command) { if (Extended) return command; int control = command >> 1; while (Decode((byte)control) < command) control++; return Decode((byte)control); }
     public byte Command(IteFanState raw) { return Extended ? raw.Ext : Decode(raw.Control); }
     /// <summary>
     /// Bit 7 of Control gives 128. A clear main bit for this channel adds 1, so Mode is 0, 1, 128

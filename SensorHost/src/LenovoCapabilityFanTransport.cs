@@ -256,7 +256,7 @@ internal sealed class SystemLenovoFeatureFanEndpoint : ILenovoFeatureFanEndpoint
     {
         // The live input schema must still match what was recorded at open before parameters are
         // filled.
-        Check();using(ManagementBaseObject input=instance.GetMethodParameters(GetName)){if(LenovoCapabilityFanTransport.Shape(Fields(input))!=LenovoCapabilityFanTransport.Shape(metadata.GetIn))throw new InvalidOperationException("Fan getter input schema changed.");input["IDs"]=Value(0x04020000,At(metadata.GetIn,"IDs"));
+        Check();using(ManagementBaseObject input=instance.GetMethodParameters(GetName)){if(LenovoCapabilityFanTransport.Shape(Fields(input))!=LenovoCapabilityFanTransport.Shape(metadata.GetIn))throw new InvalidOperationException("Fan getter input schema changed.");input["IDs"]=Value((int)LenovoCapabilityFanTransport.FeatureId,At(metadata.GetIn,"IDs"));
             using(ManagementBaseObject output=instance.InvokeMethod(GetName,input,new InvokeMethodOptions{Timeout=Wait})){if(output==null)throw new InvalidOperationException("No actual fan feature reply.");Dictionary<string,HpField> fields=Fields(output);if(LenovoCapabilityFanTransport.Shape(fields)!=LenovoCapabilityFanTransport.Shape(metadata.GetOut))throw new InvalidOperationException("Fan getter reply schema changed.");
                 // ReturnValue is read only when the reply declares it. Otherwise null is passed,
                 // and Status then skips the check.
@@ -270,7 +270,7 @@ internal sealed class SystemLenovoFeatureFanEndpoint : ILenovoFeatureFanEndpoint
         if(LenovoCapabilityFanTransport.ValidateMetadata(Describe(scope,instance.Path))!=LenovoCapabilityFanTransport.ValidateMetadata(metadata))throw new InvalidOperationException("Fan capability changed before command.");
         // beginWrite runs only after the inputs are validated and filled, just before invocation,
         // so earlier failures never signal a write.
-        using(ManagementBaseObject input=instance.GetMethodParameters(SetName)){if(LenovoCapabilityFanTransport.Shape(Fields(input))!=LenovoCapabilityFanTransport.Shape(metadata.SetIn))throw new InvalidOperationException("Fan setter input schema changed.");input["IDs"]=Value(0x04020000,At(metadata.SetIn,"IDs"));input["value"]=Value(desired?1:0,At(metadata.SetIn,"value"));beginWrite();
+        using(ManagementBaseObject input=instance.GetMethodParameters(SetName)){if(LenovoCapabilityFanTransport.Shape(Fields(input))!=LenovoCapabilityFanTransport.Shape(metadata.SetIn))throw new InvalidOperationException("Fan setter input schema changed.");input["IDs"]=Value((int)LenovoCapabilityFanTransport.FeatureId,At(metadata.SetIn,"IDs"));input["value"]=Value(desired?1:0,At(metadata.SetIn,"value"));beginWrite();
             // Whether ReturnValue is checked follows the setter schema recorded at open, which the
             // reply shape was just matched against.
             using(ManagementBaseObject output=instance.InvokeMethod(SetName,input,new InvokeMethodOptions{Timeout=Wait})){if(LenovoCapabilityFanTransport.Shape(Fields(output))!=LenovoCapabilityFanTransport.Shape(metadata.SetOut))throw new InvalidOperationException("Fan setter reply schema changed.");LenovoCapabilityFanTransport.Status(metadata.SetOut,metadata.SetOut.ContainsKey("ReturnValue")?output["ReturnValue"]:null);}}

@@ -42,7 +42,7 @@ sealed class NativeFanGroupPolicy
         object value; if (!d.TryGetValue(key,out value) || !(value is int) || (int)value<0 || (int)value>255) throw new InvalidDataException("Invalid fan-group register.");
         return (byte)(int)value; }
     public static void ValidateMember(string target,string role) {
-        // A valid target is "v3:" plus 64 uppercase hex, then "/lpc/<family>/<n>/control/<m>" with
+        // A valid target is "v3:" plus 64 uppercase hex and ":", then "/lpc/<family>/<n>/control/<m>" with
         // no leading zeros. After splitting on '/', index 2 is the family and index 5 is the
         // control ordinal.
         if (target==null || target.Length>300 || !Regex.IsMatch(target,@"\Av3:[0-9A-F]{64}:/lpc/[a-z0-9]+/(?:0|[1-9][0-9]*)/control/(?:0|[1-9][0-9]*)\z")) throw new InvalidDataException("Noncanonical native fan target.");
@@ -135,8 +135,8 @@ sealed class NativeFanGroupPolicy
         foreach (var item in (IEnumerable)raw) { var channel=item as Dictionary<string,object>; if (channel==null || members.Count>=16) throw new InvalidDataException("Group member frame invalid.");
             string target=Text(channel,"target"), role=Text(channel,"role"); ValidateMember(target,role);
             if (!targets.Add(target)) throw new InvalidDataException("Duplicate group member.");
-            members.Add(new KeyValuePair<string,string>(target,role)); object raw2; if (!channel.TryGetValue("journal",out raw2) || (raw2!=null && !(raw2 is Dictionary<string,object>))) throw new InvalidDataException("Group member journal invalid.");
-            var journal=raw2 as Dictionary<string,object>; if (journal==null) continue;
+            members.Add(new KeyValuePair<string,string>(target,role)); object journalObject; if (!channel.TryGetValue("journal",out journalObject) || (journalObject!=null && !(journalObject is Dictionary<string,object>))) throw new InvalidDataException("Group member journal invalid.");
+            var journal=journalObject as Dictionary<string,object>; if (journal==null) continue;
             if (Text(journal,"target")!=target) throw new InvalidDataException("Group member target mismatch.");
             bool memberActive=Flag(journal,"active"); anyActive|=memberActive; if (!memberActive) continue;
             if (!journal.TryGetValue("version",out version) || !Object.Equals(version,2) || Text(journal,"library")!="6EBC194316536BA61AF5BE24508AD9FCBB2ECC685E716C12E787C79530F66BF0") throw new InvalidDataException("Group original library/version invalid.");
@@ -176,7 +176,7 @@ sealed class NativeFanGroupPolicy
         // A recovered member must come back unowned. An external change, a failed restore or
         // ownership that is still held aborts construction, and every actor already opened is
         // closed first.
-        try { foreach (var slot in slots) { var captured=slot; slot.Actor=new CpuFanBoost(slot.Member.Channel,x=>Save(captured,x),slot.Journal,slot.Journal!=null && Flag(slot.Journal,"active")?Number(slot.Journal,"boot_at"):boot); if (slot.Actor.Mode=="EXTERNAL_CHANGE" || slot.Actor.Mode=="RESTORE_FAILED" || slot.Actor.Owned) throw new IOException("Group recovery could not retain ownership."); } }
+        try { foreach (var slot in slots) { slot.Actor=new CpuFanBoost(slot.Member.Channel,x=>Save(slot,x),slot.Journal,slot.Journal!=null && Flag(slot.Journal,"active")?Number(slot.Journal,"boot_at"):boot); if (slot.Actor.Mode=="EXTERNAL_CHANGE" || slot.Actor.Mode=="RESTORE_FAILED" || slot.Actor.Owned) throw new IOException("Group recovery could not retain ownership."); } }
         catch { terminal=true; CloseActors(); throw; }
     }
     private static bool Identity(Slot slot) { return Object.Equals(((IFanChannelIdentity)slot.Member.Channel).TargetId,slot.Member.Target); }

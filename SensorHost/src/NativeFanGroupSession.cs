@@ -92,7 +92,7 @@ internal sealed class NativeFanGroupSession : IDisposable {
       if(root != null && NativeFanGroupPolicy.ValidateEnvelope(root, host)) { if(!object.Equals(root["boot_id"], bootId)) { root = NativeFanGroupPolicy.RetireOtherBoot(root, host, bootId, boot); save(root); } else recovery = NativeFanRecoveryGrant.FromJournal(root, host, bootId); }
       members = OpenInitial(recovery); if(members == null) return;
       // StateGate keeps IFanNativeState visible to the policy for channels that support it.
-      gates = members.Select(m => (m.Channel is IFanNativeState) ? (Gate)new StateGate(this, m.Channel) : new Gate(this, m.Channel)).ToArray();
+      gates = members.Select(m => (m.Channel is IFanNativeState) ? new StateGate(this, m.Channel) : new Gate(this, m.Channel)).ToArray();
       members = members.Select((m,i) => new NativeFanMember(m.Role, gates[i])).ToArray();
       string targetId = NativeFanGroupPolicy.TargetFor(host, members); lock(sync) target = targetId;
       // The thread becomes foreground here, so the process stays alive until the fans are
@@ -120,14 +120,14 @@ internal sealed class NativeFanGroupSession : IDisposable {
       if(lease != null) try { lease.Dispose(); } catch(Exception exception) { lock(sync) { cleanupFailed = true; error = exception.GetBaseException().Message; } }
       // ended is set last, after all release attempts, and waiters are woken.
       lock(sync) { ended = true; Monitor.PulseAll(sync); } } }
-  public Dictionary<string,object> Snapshot() { Dictionary<string,object> raw, copy; DateTime observedCopy; bool closed, stopCopy, fresh; string errorCopy, requestedCopy, targetCopy;
-    lock(sync) { raw = cached; observedCopy = observed; closed = ended; stopCopy = stop; fresh = Fresh(utc()); errorCopy=error; requestedCopy=requested; targetCopy=target; }
+  public Dictionary<string,object> Snapshot() { Dictionary<string,object> raw, copy; DateTime observedCopy; bool endedCopy, stopCopy, fresh; string errorCopy, requestedCopy, targetCopy;
+    lock(sync) { raw = cached; observedCopy = observed; endedCopy = ended; stopCopy = stop; fresh = Fresh(utc()); errorCopy=error; requestedCopy=requested; targetCopy=target; }
     copy = Copy(raw); double age = observedCopy == DateTime.MinValue ? double.PositiveInfinity : (utc() - observedCopy).TotalSeconds;
     // The status reports available only while the owner runs, nothing is stopping, the request is
     // fresh, the sample is 0–4 s old and the policy reported availability.
-    copy["available"] = !closed && !stopCopy && fresh && age >= 0 && age <= 4 && copy.TryGetValue("available", out object value) && object.Equals(value,true);
-    copy["scope"] = "DESKTOP_FANS"; copy["target"] = targetCopy; copy["owner_ended"] = closed; copy["stopping"] = stopCopy; copy["request_current"] = fresh; copy["sampled_at"] = observedCopy == DateTime.MinValue ? 0.0 : Epoch(observedCopy); copy["error"] = errorCopy; copy["requested"] = requestedCopy != "STANDARD"; copy["requested_mode"] = requestedCopy; copy["smoothing_supported"] = false; copy["gpu_control"] = "NONE";
-    if(!copy.ContainsKey("mode")) copy["mode"] = closed ? "UNAVAILABLE" : "DISCOVERING"; if(!copy.ContainsKey("enabled")) copy["enabled"] = false; return copy; }
+    copy["available"] = !endedCopy && !stopCopy && fresh && age >= 0 && age <= 4 && copy.TryGetValue("available", out object value) && object.Equals(value,true);
+    copy["scope"] = "DESKTOP_FANS"; copy["target"] = targetCopy; copy["owner_ended"] = endedCopy; copy["stopping"] = stopCopy; copy["request_current"] = fresh; copy["sampled_at"] = observedCopy == DateTime.MinValue ? 0.0 : Epoch(observedCopy); copy["error"] = errorCopy; copy["requested"] = requestedCopy != "STANDARD"; copy["requested_mode"] = requestedCopy; copy["smoothing_supported"] = false; copy["gpu_control"] = "NONE";
+    if(!copy.ContainsKey("mode")) copy["mode"] = endedCopy ? "UNAVAILABLE" : "DISCOVERING"; if(!copy.ContainsKey("enabled")) copy["enabled"] = false; return copy; }
   /// <summary>
   /// This JSON round trip gives a deep copy, so callers never share the cached dictionaries. It
   /// throws beyond 65536 characters or depth 24.

@@ -33,8 +33,8 @@ internal class ProtectedInventory
 
   private static object Location(string path, string kind)
   {
-    var report = new List<object>();
-    var reports = 0;
+    var records = new List<object>();
+    var directories = 0;
     var truncated = false;
     try
     {
@@ -44,7 +44,7 @@ internal class ProtectedInventory
       // A root that is a reparse point is reported and never traversed.
       if (Link(root))
       {
-        return new {status="UNAVAILABLE",path=path,error="Reparse point not followed",records=report};
+        return new {status="UNAVAILABLE",path=path,error="Reparse point not followed",records=records};
       }
       if (kind == "WER")
       {
@@ -56,7 +56,7 @@ internal class ProtectedInventory
         // order is not by time.
         foreach (var d in folders.Take(512).OrderByDescending(d => d.LastWriteTimeUtc).Take(32))
         {
-          reports++;
+          directories++;
           var wer = new FileInfo(Path.Combine(d.FullName, "Report.wer"));
           if (wer.Exists && !Link(wer))
           {
@@ -80,12 +80,12 @@ internal class ProtectedInventory
                 if (bounded.Count>=80) { lineReadTruncated=true; break; }
                 bounded[key]=Clip(value,512); lineReadTruncated |= value.Length>512;
               }
-              report.Add(new {kind="WER",modifiedAt=At(wer.LastWriteTimeUtc),size=wer.Length,status="READ",truncated=lineReadTruncated,values=bounded});
+              records.Add(new {kind="WER",modifiedAt=At(wer.LastWriteTimeUtc),size=wer.Length,status="READ",truncated=lineReadTruncated,values=bounded});
             }
-            else report.Add(new {kind="WER",modifiedAt=At(wer.LastWriteTimeUtc),size=wer.Length,status="TRUNCATED",error="Report larger than64KiB; content not read"});
+            else records.Add(new {kind="WER",modifiedAt=At(wer.LastWriteTimeUtc),size=wer.Length,status="TRUNCATED",error="Report larger than64KiB; content not read"});
           }
         }
-        // Fewer than 32 reports are read when there are more than 32 folders, so that case also
+        // Only 32 folders are read when there are more than 32, so that case also
         // counts as truncated.
         truncated |= folders.Length > 32;
       }
@@ -107,15 +107,15 @@ internal class ProtectedInventory
           truncated |= files.Length>64;
           // For dump locations this counts folders scanned. For WER it counts report folders
           // visited.
-          reports++;
+          directories++;
         }
         truncated |= dumps.Count>32;
         foreach (var f in dumps.OrderByDescending(f=>f.LastWriteTimeUtc).Take(32))
-          report.Add(new {type=kind=="APP"?"ApplicationDump":"LiveKernelDump",file=f.Name,parent=f.Directory.Name,path=f.FullName,size=f.Length,modifiedAt=At(f.LastWriteTimeUtc),status="METADATA_ONLY"});
+          records.Add(new {type=kind=="APP"?"ApplicationDump":"LiveKernelDump",file=f.Name,parent=f.Directory.Name,path=f.FullName,size=f.Length,modifiedAt=At(f.LastWriteTimeUtc),status="METADATA_ONLY"});
       }
-      return new {status=report.Count>0?"READ":"EMPTY",path=path,records=report,truncated=truncated,directories=reports,note="Known diagnostic folders only; WER32reports/512dirs/root, Live32dumps/depth1; no writes or dump body reads"};
+      return new {status=records.Count>0?"READ":"EMPTY",path=path,records=records,truncated=truncated,directories=directories,note="Known diagnostic folders only; WER32reports/512dirs/root, Live32dumps/depth1; no writes or dump body reads"};
     }
-    catch (Exception ex) { return new {status=ex is FileNotFoundException||ex is DirectoryNotFoundException?"MISSING":"UNAVAILABLE",path=path,records=report,error=Clip(ex.GetType().Name+": "+ex.Message,300)}; }
+    catch (Exception ex) { return new {status=ex is FileNotFoundException||ex is DirectoryNotFoundException?"MISSING":"UNAVAILABLE",path=path,records=records,error=Clip(ex.GetType().Name+": "+ex.Message,300)}; }
   }
 
   private static object Smart()
@@ -187,9 +187,8 @@ internal class ProtectedInventory
                   inputs["PhysicalDisk"]=disk;
                   using(var output=cmdlets.InvokeMethod("GetStorageReliabilityCounter",inputs,new InvokeMethodOptions{Timeout=TimeSpan.FromSeconds(8)}))
                   {
-                    object raw=output["StorageReliabilityCounter"];
                     var d=new Dictionary<string,object>{{"DeviceId",disk["DeviceId"]}};
-                    var counter=raw as ManagementBaseObject;
+                    var counter=output["StorageReliabilityCounter"] as ManagementBaseObject;
                     // A missing counter object is reported as NOT_EXPOSED and makes the overall
                     // status PARTIAL.
                     if(counter!=null){ foreach(var column in cols) d[column]=counter[column]; d["status"]="READ"; }
@@ -308,7 +307,7 @@ internal sealed class ReaderOutputPump : IDisposable
 
   internal void Submit(byte[] bytes, double at)
   {
-    // Snapshots are limited to 1 to 2 MiB (2097152 bytes) with a finite timestamp.
+    // Snapshots are limited to 1 byte to 2 MiB (2097152 bytes) with a finite timestamp.
     if (bytes == null || bytes.Length == 0 || bytes.Length > 2097152 || double.IsNaN(at) || double.IsInfinity(at))
       throw new ArgumentException("Invalid bounded physical snapshot.");
     // The bytes are cloned outside the lock, so the caller may reuse its buffer after Submit

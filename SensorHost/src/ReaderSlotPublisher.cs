@@ -97,7 +97,7 @@ static readonly ReaderSlotPublisher Default=new ReaderSlotPublisher();
 [DllImport("kernel32.dll",SetLastError=true,CharSet=CharSet.Unicode)]static extern bool MoveFileExW(string source,string destination,uint flags);
 // Each caller binds to a distinct publisher queue; every queue has exclusive
 // private authority over its exact path and never manipulates a sibling.
-internal static Action<string,byte[]>CreateIndependent(){var publisher=new ReaderSlotPublisher();return publisher.Publish;}
+internal static Action<string,byte[]>CreateIndependent(){return new ReaderSlotPublisher().Publish;}
 
 // Reject any link/junction on the target so Replace/Move cannot follow it.
 static void NoFileLink(string path){
@@ -148,21 +148,21 @@ output.Write(bytes,0,bytes.Length);output.Flush(true);
 // no authority to replace another file. A null backup avoids all names
 // another same-account process could pre-create; if the target disappears
 // before our narrow retry, relative MoveFileEx WRITE_THROUGH publishes it.
-int retained=0;
+int lastError=0;
 for(int attempt=0;attempt<5;attempt++){
 NoFileLink(path);
 if(ReplaceFileW(path,temporary,null,0,IntPtr.Zero,IntPtr.Zero)){PendingOwnCleanup=null;return;}
-retained=Marshal.GetLastWin32Error();
+lastError=Marshal.GetLastWin32Error();
 // Codes 2 and 3 mean the target or its folder is missing, so ReplaceFile cannot run. MoveFileEx
 // flag 8 is write-through without replace-existing, so the move fails if another writer created
 // the target meanwhile.
-if(retained==2||retained==3){
+if(lastError==2||lastError==3){
 if(MoveFileExW(temporary,path,8)){PendingOwnCleanup=null;return;}
-retained=Marshal.GetLastWin32Error();
+lastError=Marshal.GetLastWin32Error();
 }
 // Sharing, access, lock and already-exists errors count as transient: five attempts with 20 ms
 // pauses between them, at most 80 ms of sleep.
-if(retained==32||retained==5||retained==183||retained==33||retained==80){
+if(lastError==32||lastError==5||lastError==183||lastError==33||lastError==80){
 // Bound one physical read cycle: four short retries at most.
 if(attempt<4)Thread.Sleep(20);continue;
 }
@@ -170,7 +170,7 @@ break;
 }
 // Thrown inside the try, so it is caught as an IOException and own staging cleanup still runs
 // before it is rethrown unchanged.
-throw new ReaderSlotIOException(retained,"Native JSON slot publication failed (Win32 "+retained+"); physical collection continues.");
+throw new ReaderSlotIOException(lastError,"Native JSON slot publication failed (Win32 "+lastError+"); physical collection continues.");
 }catch(InvalidDataException){throw;}catch(IOException oldFailure){failure=oldFailure;}catch(UnauthorizedAccessException access){failure=new ReaderSlotIOException(5,"Native JSON slot access failed (Win32 5); physical collection continues.",access);}
 // Best-effort cleanup cannot replace a completed or original typed failure.
 try{if(created||PendingOwnCleanup!=null)Cleanup();}catch(InvalidDataException){throw;}catch(IOException cleanupFailure){if(failure==null)failure=cleanupFailure;}catch(UnauthorizedAccessException access){if(failure==null)failure=new ReaderSlotIOException(5,"Native own staging cleanup access failed (Win32 5).",access);}
